@@ -1,0 +1,168 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using log4net.Appender;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// What the tests share: settings, the log, the mails sent and calls into non-public members.
+    /// </summary>
+    public static class Helpers
+    {
+        static readonly MemoryAppender memory;
+
+        static Helpers()
+        {
+            // The services run under a day-first culture (LANG=en_GB.UTF-8); the test host starts invariant.
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("en-GB");
+            Thread.CurrentThread.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture;
+            log4net.Config.XmlConfigurator.Configure();
+            memory = log4net.LogManager.GetRepository().GetAppenders().OfType<MemoryAppender>().Single();
+            SmtpSink.Start(Convert.ToInt32(ConfigurationManager.AppSettings["PortForEmail"]));
+        }
+
+        /// <summary>
+        /// Sets an appSettings value for the code under test, in the configuration Mono's
+        /// ConfigurationManager has loaded (AppSettings is made anew from it at each read).
+        /// </summary>
+        public static void Setting(string key, string value)
+        {
+            object system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Configuration configuration = (Configuration)system.GetType().GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system);
+            configuration.AppSettings.Settings.Remove(key);
+            configuration.AppSettings.Settings.Add(key, value);
+        }
+
+        /// <summary>
+        /// Clears the log and the mails before a test.
+        /// </summary>
+        public static void Reset()
+        {
+            memory.Clear();
+            SmtpSink.Clear();
+        }
+
+        public static string Log
+        {
+            get { return string.Join("\n", memory.GetEvents().Select(e => e.RenderedMessage)); }
+        }
+
+        public static object Call(object target, string method, params object[] args)
+        {
+            MethodInfo info = target.GetType().GetMethods(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance)
+                .First(m => m.Name == method && m.GetParameters().Length == args.Length);
+            try
+            {
+                return info.Invoke(target, args);
+            }
+            catch (TargetInvocationException ex)
+            {
+                throw ex.InnerException;
+            }
+        }
+
+        public static string TempFolder()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(path);
+            return path;
+        }
+
+        /// <summary>
+        /// Waits up to the timeout for the condition.
+        /// </summary>
+        public static bool Until(Func<bool> condition, int seconds = 20)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!condition() && DateTime.Now < end)
+            {
+                Thread.Sleep(100);
+            }
+            return condition();
+        }
+    }
+
+    /// <summary>
+    /// A local SMTP listener that keeps every mail (headers and body) it is given.
+    /// </summary>
+    public static class SmtpSink
+    {
+        static readonly List<string> mails = new List<string>();
+
+        public static void Start(int port)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    TcpClient client = listener.AcceptTcpClient();
+                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        static void Serve(TcpClient client)
+        {
+            using (client)
+            using (StreamReader reader = new StreamReader(client.GetStream()))
+            using (StreamWriter writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" })
+            {
+                writer.WriteLine("220 localhost");
+                string line;
+                while ((line = reader.ReadLine()) != null)
+                {
+                    string command = line.Length >= 4 ? line.Substring(0, 4).ToUpperInvariant() : line;
+                    if (command == "DATA")
+                    {
+                        writer.WriteLine("354 go on");
+                        List<string> data = new List<string>();
+                        while ((line = reader.ReadLine()) != null && line != ".")
+                        {
+                            data.Add(line.StartsWith("..") ? line.Substring(1) : line);
+                        }
+                        lock (mails)
+                        {
+                            mails.Add(string.Join("\n", data));
+                        }
+                        writer.WriteLine("250 queued");
+                    }
+                    else if (command == "QUIT")
+                    {
+                        writer.WriteLine("221 bye");
+                        return;
+                    }
+                    else
+                    {
+                        writer.WriteLine("250 OK");
+                    }
+                }
+            }
+        }
+
+        public static List<string> Mails
+        {
+            get { lock (mails) { return mails.ToList(); } }
+        }
+
+        public static void Clear()
+        {
+            lock (mails)
+            {
+                mails.Clear();
+            }
+        }
+    }
+}
