@@ -27,6 +27,9 @@ namespace Tests
             // The services run under a day-first culture (LANG=en_GB.UTF-8); the test host starts invariant.
             CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("en-GB");
             Thread.CurrentThread.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture;
+            // Services, queues and the processes the tests start keep to folders of this run.
+            Environment.SetEnvironmentVariable("SCM_ROOT", TempFolder());
+            Environment.SetEnvironmentVariable("MSMQ_ROOT", TempFolder());
             log4net.Config.XmlConfigurator.Configure();
             memory = log4net.LogManager.GetRepository().GetAppenders().OfType<MemoryAppender>().Single();
             SmtpSink.Start(Convert.ToInt32(ConfigurationManager.AppSettings["PortForEmail"]));

@@ -1,0 +1,107 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Messaging;
+using System.ServiceProcess;
+using CYRIVIO_Monitoring_Service;
+using Xunit;
+
+namespace Tests
+{
+    public class WatcherTests : IDisposable
+    {
+        const string Watched = "Cyrivio_File_Conversion";
+        readonly Techno_Monitoring_Service watcher;
+        readonly ServiceController watched = new ServiceController(Watched, ".");
+
+        public WatcherTests()
+        {
+            Helpers.Reset();
+            Helpers.Setting("ServiceMachineName", ".");
+            Helpers.Setting("TimeInterval", "3600");
+            Helpers.Setting("IntervalForMSMQ", "3600");
+            Helpers.Setting("TimeIntervalForRestart", "3600");
+            Helpers.Setting("RestartTime", "");
+            watcher = new Techno_Monitoring_Service();
+        }
+
+        public void Dispose()
+        {
+            if (watched.Status == ServiceControllerStatus.Running)
+            {
+                watched.Stop();
+                watched.WaitForStatus(ServiceControllerStatus.Stopped);
+            }
+            watcher.Dispose();
+        }
+
+        /// <summary>
+        /// Runs the archive service as its own process under the service host.
+        /// </summary>
+        void StartWatched()
+        {
+            Process.Start(new ProcessStartInfo("mono", "FMS_File_Convertor_Rar.exe") { UseShellExecute = false, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory });
+            Assert.True(Helpers.Until(() => { try { return watched.Status == ServiceControllerStatus.Running; } catch (InvalidOperationException) { return false; } }));
+        }
+
+        [Fact]
+        public void StoppedServiceIsStartedAndUnknownOneSkipped()
+        {
+            StartWatched();
+            watched.Stop();
+            watched.WaitForStatus(ServiceControllerStatus.Stopped);
+            Helpers.Setting("ServicesName", Watched + "$No_Such_Service");
+
+            watcher.MonitorServices(false);
+
+            Assert.Equal(ServiceControllerStatus.Running, watched.Status);
+            Assert.Contains(Watched + " Service is started by DALVEVEL Watcher Service", Helpers.Log);
+            Assert.DoesNotContain("No_Such_Service", Helpers.Log);
+            Assert.Empty(SmtpSink.Mails);
+        }
+
+        [Fact]
+        public void ServiceIsRestartedAtRestartTime()
+        {
+            StartWatched();
+            Helpers.Setting("RestartServicesName", Watched);
+            Helpers.Setting("RestartTime", DateTime.Now.ToString("HH:mm"));
+
+            Helpers.Call(watcher, "timer2_Elapsed", null, null);
+
+            Assert.Contains(Watched + " Service is stopped by DALVEVEL Watcher Service", Helpers.Log);
+            Assert.Contains(Watched + " Service is started by DALVEVEL Watcher Service", Helpers.Log);
+            Assert.Equal(ServiceControllerStatus.Running, watched.Status);
+        }
+
+        [Fact]
+        public void QueueCountMailsOncePerBandAndStartStopMails()
+        {
+            Helpers.Setting("MessageQueueLimit", "3");
+            Helpers.Setting("QueuingSystem", Environment.MachineName);
+            Helpers.Setting("QueueName", "watchtest");
+            MessageQueue queue = MessageQueue.Create(@".\private$\watchtest", false);
+            Func<int> countMails = () => SmtpSink.Mails.Count(m => m.Contains("Message Queue Count"));
+
+            Helpers.Call(watcher, "OnStart", new object[] { new string[0] });
+            for (int i = 0; i < 3; i++)
+            {
+                queue.Send("packet " + i);
+            }
+            Helpers.Call(watcher, "timer4_Elapsed", null, null);
+            Helpers.Call(watcher, "timer4_Elapsed", null, null);
+            Assert.Equal(1, countMails());
+            for (int i = 0; i < 100; i++)
+            {
+                queue.Send("packet " + i);
+            }
+            Helpers.Call(watcher, "timer4_Elapsed", null, null);
+            Helpers.Call(watcher, "OnStop");
+
+            Assert.Contains("Number of messages in the Message Queue : 103", Helpers.Log);
+            Assert.Equal(2, countMails());
+            Assert.Contains(SmtpSink.Mails, m => m.Contains("Service Started"));
+            Assert.Contains(SmtpSink.Mails, m => m.Contains("Service Stopped"));
+        }
+    }
+}
