@@ -1,14 +1,18 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Data;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.ServiceProcess;
 using System.Threading;
 using log4net.Appender;
+using Mono.Data.Sqlite;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -30,6 +34,10 @@ namespace Tests
             // Services, queues and the processes the tests start keep to folders of this run.
             Environment.SetEnvironmentVariable("SCM_ROOT", TempFolder());
             Environment.SetEnvironmentVariable("MSMQ_ROOT", TempFolder());
+            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "tests.db*"))
+            {
+                File.Delete(file);
+            }
             log4net.Config.XmlConfigurator.Configure();
             memory = log4net.LogManager.GetRepository().GetAppenders().OfType<MemoryAppender>().Single();
             SmtpSink.Start(Convert.ToInt32(ConfigurationManager.AppSettings["PortForEmail"]));
@@ -59,6 +67,38 @@ namespace Tests
         public static string Log
         {
             get { return string.Join("\n", memory.GetEvents().Select(e => e.RenderedMessage)); }
+        }
+
+        public static readonly string Database = "Enlist=N;Data Source=" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tests.db");
+
+        /// <summary>
+        /// Runs a query on the stand-in database.
+        /// </summary>
+        public static DataTable Query(string sql)
+        {
+            using (SqliteConnection connection = new SqliteConnection(Database))
+            {
+                DataTable table = new DataTable();
+                new SqliteDataAdapter(sql, connection).Fill(table);
+                return table;
+            }
+        }
+
+        /// <summary>
+        /// Runs a program of this folder as a service under the service host, until the tests end.
+        /// </summary>
+        public static void RunService(string program, string name)
+        {
+            ServiceController service = new ServiceController(name, ".");
+            Process.Start(new ProcessStartInfo("mono", program) { UseShellExecute = false, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory });
+            Assert.True(Until(() => { try { return service.Status == ServiceControllerStatus.Running; } catch (InvalidOperationException) { return false; } }));
+            AppDomain.CurrentDomain.DomainUnload += (sender, e) =>
+            {
+                if (service.Status != ServiceControllerStatus.Stopped)
+                {
+                    service.Stop();
+                }
+            };
         }
 
         public static object Call(object target, string method, params object[] args)

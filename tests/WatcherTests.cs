@@ -40,8 +40,7 @@ namespace Tests
         /// </summary>
         void StartWatched()
         {
-            Process.Start(new ProcessStartInfo("mono", "FMS_File_Convertor_Rar.exe") { UseShellExecute = false, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory });
-            Assert.True(Helpers.Until(() => { try { return watched.Status == ServiceControllerStatus.Running; } catch (InvalidOperationException) { return false; } }));
+            Helpers.RunService("FMS_File_Convertor_Rar.exe", Watched);
         }
 
         [Fact]
