@@ -2,6 +2,8 @@ using System;
 using System.Data;
 using System.Linq;
 using System.Messaging;
+using System.ServiceModel;
+using System.Threading;
 using Mono.Data.Sqlite;
 using QuavaRa;
 using Xunit;
@@ -25,12 +27,16 @@ namespace Tests
                 Helpers.Setting(setting[0], setting[1]);
             }
             Helpers.RunService("MSMQ.exe", "MSMQ");
-            foreach (string queue in new[] { "slsqueue", "tkqueue", "rtqueue" })
+            foreach (string queue in new[] { "slsqueue", "tkqueue", "rtqueue", "dclqueue" })
             {
                 MessageQueue.Create(@".\private$\" + queue, false);
             }
             ZENTAVEX_Service service = new ZENTAVEX_Service();
-            Helpers.Call(service, "OnStart", new object[] { new string[0] });
+            // On a thread of its own, as the service host runs it: Mono's ServiceHost.Open leaves an
+            // ambient transaction on the thread that opens it.
+            Thread host = new Thread(() => Helpers.Call(service, "OnStart", new object[] { new string[0] }));
+            host.Start();
+            host.Join();
             Assert.Contains(SmtpSink.Mails, m => m.Contains("Service Started"));
             new DataAccess().FrameCommand("0");
             return service;
@@ -48,6 +54,22 @@ namespace Tests
         public static void Put(string queue, MessagePriority priority, string packet)
         {
             new MessageQueue(@".\private$\" + queue).Send(new Message(packet) { Label = DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss tt"), Priority = priority });
+        }
+
+        /// <summary>
+        /// The commands queued to the DCL for a box.
+        /// </summary>
+        public static Message[] Commands(int box)
+        {
+            return new MessageQueue(@".\private$\dclqueue").GetAllMessages().Where(m => m.Label.StartsWith(box + "$")).ToArray();
+        }
+
+        /// <summary>
+        /// The SLS service's net.tcp endpoint, as the web front end and the DCL call it.
+        /// </summary>
+        public static ISLSReceivingService Client()
+        {
+            return new ChannelFactory<ISLSReceivingService>(new NetTcpBinding(SecurityMode.None), "net.tcp://127.0.0.1:8524/SLSService").CreateChannel();
         }
 
         public static DataTable Rows(string sql)
@@ -87,7 +109,7 @@ namespace Tests
         public void AcknowledgementCarriesTheCommandsSendTimeAndClearsIt()
         {
             string command = "IP=127.0.0.1;Port=5000;Message=R;DeviceID=111;Param=300;DCLID=1;UserID=1";
-            service.ProcessIncomingNotification(command);
+            Sls.Client().ProcessIncomingNotification(command);
             DateTime sent = (DateTime)Sls.Rows("SELECT SentDateTime FROM CommandSent WHERE BoxID = 111").Rows[0][0];
 
             Sls.Put("slsqueue", MessagePriority.Normal, Sls.Packet(111, "Acknowledgement-020", 5));
@@ -95,7 +117,7 @@ namespace Tests
             DataRow stored = Sls.Rows("SELECT * FROM MessageHistory WHERE BoxID = 111").Rows[0];
             Assert.Equal(sent, stored["SentDateTime"]);
             Assert.Equal(1L, Helpers.Query("SELECT Ack FROM CommandSent WHERE BoxID = 111").Rows[0][0]);
-            Assert.NotEqual("Unable to process as already a command is under process.", service.ProcessIncomingNotification(command).ToString());
+            Assert.Equal("Success", Sls.Client().ProcessIncomingNotification(command).ToString());
         }
 
         [Fact]

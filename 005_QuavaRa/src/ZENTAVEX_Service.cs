@@ -419,6 +419,11 @@ namespace QuavaRa
             try
             {
                 SendMessageToDCL sendMessageToDCL = new SendMessageToDCL(dataFromPacket);
+                if (sendMessageToDCL.HasError)
+                {
+                    log.Error("Unable to process : " + dataFromPacket + " - " + sendMessageToDCL.ErrorMessage);
+                    return sendMessageToDCL.ErrorMessage;
+                }
                 commandReceived = sendMessageToDCL.CommandInformation["Message"].ToString();
                 deviceID = sendMessageToDCL.CommandInformation["DeviceID"].ToString();
                 DataRow rowOfOTACommand = otaCommandsSent.Rows.Find(deviceID);

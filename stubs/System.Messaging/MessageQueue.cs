@@ -27,6 +27,24 @@ namespace System.Messaging
         Highest = 7
     }
 
+    // AcknowledgeTypes, Acknowledgment and MessageType are named by the members of WCF's
+    // MsmqMessage<T>, whose System.Messaging reference Mono resolves to this assembly.
+    [Flags]
+    public enum AcknowledgeTypes
+    {
+        None = 0
+    }
+
+    public enum Acknowledgment
+    {
+        None = 0
+    }
+
+    public enum MessageType
+    {
+        Normal = 2
+    }
+
     public enum MessageQueueErrorCode
     {
         IOTimeout = -1072824293,
