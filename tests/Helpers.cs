@@ -137,7 +137,8 @@ namespace Tests
     }
 
     /// <summary>
-    /// A local SMTP listener that keeps every mail (headers and body) it is given.
+    /// A local SMTP listener that keeps every mail (headers and body) it is given, and refuses
+    /// recipients whose address holds "reject".
     /// </summary>
     public static class SmtpSink
     {
@@ -181,6 +182,10 @@ namespace Tests
                             mails.Add(string.Join("\n", data));
                         }
                         writer.WriteLine("250 queued");
+                    }
+                    else if (command == "RCPT" && line.Contains("reject"))
+                    {
+                        writer.WriteLine("550 mailbox unavailable");
                     }
                     else if (command == "QUIT")
                     {
