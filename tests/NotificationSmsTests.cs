@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.ServiceProcess;
+using IxvaLor;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The gateways stand-in for the whole run, on ports of the tests, with what it prints.
+    /// </summary>
+    public static class Gateway
+    {
+        public const string Sms = "http://127.0.0.1:8095/sms?username=rennedor&password=local&source=RNDR&destination=<#Destination#>&message=<#SMSMessage#>";
+        static readonly List<string> requests = Start();
+
+        static List<string> Start()
+        {
+            string folder = AppDomain.CurrentDomain.BaseDirectory;
+            Process.Start(new ProcessStartInfo("sh", Path.Combine(folder, "make-certificates.sh") + " " + folder) { UseShellExecute = false }).WaitForExit();
+            List<string> lines = new List<string>();
+            Process gateway = Process.Start(new ProcessStartInfo("mono", "Gateways.exe 8095 2196 apns-server.p12") { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = folder });
+            gateway.OutputDataReceived += (sender, e) => { lock (lines) { lines.Add(e.Data); } };
+            gateway.BeginOutputReadLine();
+            AppDomain.CurrentDomain.DomainUnload += (sender, e) => gateway.Kill();
+            Assert.True(Helpers.Until(() => { lock (lines) { return lines.Any(line => line != null && line.StartsWith("Gateways on")); } }));
+            return lines;
+        }
+
+        public static List<string> Requests
+        {
+            get { lock (requests) { return requests.ToList(); } }
+        }
+    }
+
+    public class NotificationSmsTests : IDisposable
+    {
+        readonly ServiceBase service;
+
+        public NotificationSmsTests()
+        {
+            Helpers.Reset();
+            Assert.NotEmpty(Gateway.Requests);
+            foreach (string[] setting in new[] { new[] { "OrgExpiryCheckingDurationInHours", "24" }, new[] { "VehExpiryCheckingDurationInHours", "24" }, new[] { "NotificationTime", "3600000" },
+                new[] { "EnableSMSBasedQuery", "1" }, new[] { "SMSBasedQueryTime", "3600000" }, new[] { "EnableRFIDSMS", "1" }, new[] { "RFIDSMSTriggerTime", "3600000" },
+                new[] { "DueFrom", "0" }, new[] { "DueTo", "30" }, new[] { "RequiresProxy", "false" } })
+            {
+                Helpers.Setting(setting[0], setting[1]);
+            }
+            new QuavaRa.DataAccess().FrameCommand("0");
+            service = (ServiceBase)Activator.CreateInstance(typeof(DataAccess).Assembly.GetType("IxvaLor.RENNEDOR_Notification_Service"));
+        }
+
+        public void Dispose()
+        {
+            Helpers.Call(service, "OnStop");
+            service.Dispose();
+        }
+
+        void Start()
+        {
+            Helpers.Call(service, "OnStart", new object[] { new string[0] });
+        }
+
+        static bool Sent(string destination, string text)
+        {
+            return Gateway.Requests.Any(line => line != null && line.StartsWith("GET /sms") && line.Contains("destination=" + destination) && Uri.UnescapeDataString(line).Contains(text));
+        }
+
+        static object Row(string sql)
+        {
+            return Helpers.Query(sql).Rows[0][0];
+        }
+
+        [Fact]
+        public void PendingSmsAreSentOrMarkedWithTheProvidersError()
+        {
+            Start();
+            string longText = new string('x', 170);
+            Helpers.Query("INSERT INTO Notification (MessageInID, userID, Channel, MessageTemplate, MobileNo, SMSsettings, DisplayName, VehicleDescription, MessageDetails) VALUES "
+                + "(901, 7, 1, '<#Vehicle#>: <#Message#>', '919800000001', '" + Gateway.Sms + "', 'Asha', 'Bus 7', 'Overspeed'), "
+                + "(902, 7, 1, '" + longText + "', '919800000002', '" + Gateway.Sms + "', 'Asha', 'Bus 7', 'Long'), "
+                + "(903, 7, 1, 'Bus 8 idle', '98ab', '" + Gateway.Sms + "', 'Ravi', 'Bus 8', 'Idle'), "
+                + "(904, 7, 1, 'Bus 9 idle', NULL, '" + Gateway.Sms + "', 'Ravi', 'Bus 9', 'Idle')");
+
+            Helpers.Call(service, "notificationChecker_Elapsed", null, null);
+
+            Assert.True(Sent("919800000001", "Bus 7: Overspeed&concat=0"));
+            Assert.True(Sent("919800000002", longText + "&concat=1"));
+            Assert.Equal(1L, Row("SELECT IsSent FROM Notification WHERE MessageInID = 901"));
+            Assert.Equal(1L, Row("SELECT IsSent FROM Notification WHERE MessageInID = 902"));
+            Assert.Equal("Invalid Destination number", Row("SELECT Error FROM Notification WHERE MessageInID = 903"));
+            Assert.Contains(SmtpSink.Mails, m => m.Contains("Error in sending the SMS : Invalid Destination number"));
+            Assert.Equal("No Mobile Information found !", Row("SELECT Error FROM Notification WHERE MessageInID = 904"));
+        }
+
+        [Fact]
+        public void VehicleExpirySmsAreSentAndMarked()
+        {
+            Helpers.Query("DELETE FROM VehicleExpiry; INSERT INTO VehicleExpiry (VehId, MobileNo, DisplayName, MessageTemplate, SMSsettings) VALUES (21, '919800000021', 'Bus 21', 'Bus 21 permit expires', '" + Gateway.Sms + "')");
+
+            Helpers.Call(service, "OnStart", new object[] { new string[0] });
+
+            Assert.True(Sent("919800000021", "Bus 21 permit expires"));
+            Assert.Equal(1L, Row("SELECT IsSMSSent FROM VehicleExpiry WHERE VehId = 21"));
+        }
+
+        [Fact]
+        public void SmsQueriesAreAnsweredAndInternationalOnesCopied()
+        {
+            Start();
+            Helpers.Query("INSERT INTO SMSBasedQuery (SMSBasedQueryID, MessageInID, userID, MobileNo, DisplayName, FleetName, MessageTemplate, SMSsettings) VALUES "
+                + "(31, 931, 7, '919800000031', 'Asha', 'North', 'Bus 7 is at depot', '" + Gateway.Sms + "'), "
+                + "(32, 932, 7, '449800000032', 'Ravi', 'North', 'Bus 8 is at school', '" + Gateway.Sms + "')");
+
+            Helpers.Call(service, "SMSBasedQuery_Elapsed", null, null);
+
+            Assert.True(Sent("919800000031", "Bus 7 is at depot"));
+            Assert.True(Sent("449800000032", "Bus 8 is at school"));
+            Assert.Equal(2L, Row("SELECT count(*) FROM SMSBasedQuery WHERE SMSBasedQueryID IN (31, 32) AND IsSent = 1"));
+            Assert.Contains(SmtpSink.Mails, m => m.Contains("449800000032") && m.Contains("To: admin@localhost"));
+            Assert.DoesNotContain(SmtpSink.Mails, m => m.Contains("919800000031"));
+        }
+
+        [Fact]
+        public void RfidPunchesAreSentByTextAndMailAtStart()
+        {
+            Helpers.Query("DELETE FROM RFIDPunch; INSERT INTO RFIDPunch (VehId, MsgType, MessageTemplate, MobileNo, DisplayName, SMSsettings, VehNotificationList, SMSsub) VALUES "
+                + "(41, '1', 'Meena boarded Bus 41', '919800000041', 'Meena', '" + Gateway.Sms + "', 'parent@localhost', 'CYRIVIO | Student Boarded')");
+
+            Start();
+
+            Assert.True(Sent("919800000041", "Meena boarded Bus 41"));
+            Assert.Contains(SmtpSink.Mails, m => m.Contains("Subject: CYRIVIO | Student Boarded") && m.Contains("Meena boarded Bus 41"));
+            Assert.Equal(0L, Row("SELECT IsPending FROM RFIDPunch WHERE VehId = 41"));
+        }
+    }
+}
