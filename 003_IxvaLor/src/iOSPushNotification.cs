@@ -20,7 +20,7 @@ namespace IxvaLor
         public void SendiOSNotification(string deviceToken, string message, bool isRelease, string certificateFile, string certificatePassword, bool disableCertificateCheck)
         {
             string[] gateway = ConfigurationManager.AppSettings[isRelease ? "iOSPushGatewayRelease" : "iOSPushGatewaySandbox"].Split(':');
-            X509Certificate2 certificate = new X509Certificate2(AppDomain.CurrentDomain.BaseDirectory + certificateFile, certificatePassword);
+            X509Certificate2 certificate = new X509Certificate2(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, certificateFile), certificatePassword);
             using (TcpClient connection = new TcpClient(gateway[0], Convert.ToInt32(gateway[1])))
             using (SslStream stream = new SslStream(connection.GetStream(), false, (sender, serverCertificate, chain, errors) => disableCertificateCheck || errors == SslPolicyErrors.None))
             {

@@ -36,11 +36,11 @@ namespace Tests
         }
     }
 
-    public class NotificationSmsTests : IDisposable
+    public class NotificationGatewayTests : IDisposable
     {
         readonly ServiceBase service;
 
-        public NotificationSmsTests()
+        public NotificationGatewayTests()
         {
             Helpers.Reset();
             Assert.NotEmpty(Gateway.Requests);
@@ -136,6 +136,55 @@ namespace Tests
             Assert.True(Sent("919800000041", "Meena boarded Bus 41"));
             Assert.Contains(SmtpSink.Mails, m => m.Contains("Subject: CYRIVIO | Student Boarded") && m.Contains("Meena boarded Bus 41"));
             Assert.Equal(0L, Row("SELECT IsPending FROM RFIDPunch WHERE VehId = 41"));
+        }
+
+        static bool Pushed(string device, string text)
+        {
+            return Gateway.Requests.Any(line => line != null && line.Contains(device) && line.Contains(text) && (line.StartsWith("POST /fcm/send") || line.StartsWith("APNs ")));
+        }
+
+        [Fact]
+        public void PendingPushesReachAndroidAndApple()
+        {
+            Start();
+            string iPhone = new string('a', 64).ToUpper();
+            Helpers.Query("INSERT INTO Notification (MessageInID, userID, Channel, Title, MessageDetails, DevRegID, DevOS) VALUES "
+                + "(951, 7, 2, 'Overspeed', 'Bus 7 at 92 km/h', 'android-951', 'A'), "
+                + "(952, 7, 3, 'Trip', 'Trip 12 assigned', '" + iPhone + "', 'I')");
+
+            Helpers.Call(service, "notificationChecker_Elapsed", null, null);
+
+            Assert.True(Helpers.Until(() => Pushed("android-951", "Bus 7 at 92 km/h") && Pushed(iPhone, "Trip 12 assigned")));
+            Assert.Equal(1L, Row("SELECT IsSent FROM Notification WHERE MessageInID = 952"));
+        }
+
+        [Fact]
+        public void RfidPushesReachDevicesByOsAndAreMarked()
+        {
+            string iPhone = new string('b', 64).ToUpper();
+            Helpers.Query("DELETE FROM RFIDPunch; INSERT INTO RFIDPunch (VehId, MsgType, MessageTemplate, VehNotificationList, SMSsub, IntDevOS) VALUES "
+                + "(61, '1', 'Meena left Bus 61', 'android-61', 'Student Alighted', 1), (62, '1', 'Arun left Bus 62', '" + iPhone + "', 'Student Alighted', 2)");
+
+            Start();
+
+            Assert.True(Helpers.Until(() => Pushed("android-61", "Parent Notification: Meena left Bus 61") && Pushed(iPhone, "Parent Notification: Arun left Bus 62")));
+            Assert.Equal("Parent Notification: Meena left Bus 61", Row("SELECT PushMessage FROM RFIDPunch WHERE VehId = 61"));
+            Assert.Equal(0L, Row("SELECT IsPending FROM RFIDPunch WHERE VehId = 62"));
+        }
+
+        [Fact]
+        public void CoordinatesBecomeTheAddressOrUnknownLocation()
+        {
+            Helpers.Query("DELETE FROM RFIDPunch; INSERT INTO RFIDPunch (VehId, MsgType, MessageTemplate, MobileNo, SMSsettings, VehNotificationList, SMSsub, IntDevOS) VALUES "
+                + "(71, '6', 'Bus 71 is at <#coord:12.975,77.606#>', '919800000071', '" + Gateway.Sms + "', NULL, NULL, NULL), "
+                + "(72, '6', 'Bus 72 is at <#coord:1.0,1.0#>', NULL, NULL, 'parent@localhost', 'Bus 72 Location', NULL), "
+                + "(73, '6', 'Bus 73 is at <#coord:13.06,80.25#>', NULL, NULL, 'android-73', 'Bus 73 Location', 1)");
+
+            Start();
+
+            Assert.True(Sent("919800000071", "Bus 71 is at MG Road, Bengaluru, Karnataka, India"));
+            Assert.Contains(SmtpSink.Mails, m => m.Contains("Subject: Bus 72 Location") && m.Contains("Bus 72 is at Unknown Location"));
+            Assert.True(Helpers.Until(() => Pushed("android-73", "Bus 73 is at Anna Salai, Chennai")));
         }
     }
 }
