@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.ServiceProcess;
-using IxvaLor;
 using Xunit;
 
 namespace Tests
@@ -36,33 +34,11 @@ namespace Tests
         }
     }
 
-    public class NotificationGatewayTests : IDisposable
+    public class NotificationGatewayTests : NotificationServiceTest
     {
-        readonly ServiceBase service;
-
-        public NotificationGatewayTests()
+        public NotificationGatewayTests() : base("1")
         {
-            Helpers.Reset();
             Assert.NotEmpty(Gateway.Requests);
-            foreach (string[] setting in new[] { new[] { "OrgExpiryCheckingDurationInHours", "24" }, new[] { "VehExpiryCheckingDurationInHours", "24" }, new[] { "NotificationTime", "3600000" },
-                new[] { "EnableSMSBasedQuery", "1" }, new[] { "SMSBasedQueryTime", "3600000" }, new[] { "EnableRFIDSMS", "1" }, new[] { "RFIDSMSTriggerTime", "3600000" },
-                new[] { "DueFrom", "0" }, new[] { "DueTo", "30" }, new[] { "RequiresProxy", "false" } })
-            {
-                Helpers.Setting(setting[0], setting[1]);
-            }
-            new QuavaRa.DataAccess().FrameCommand("0");
-            service = (ServiceBase)Activator.CreateInstance(typeof(DataAccess).Assembly.GetType("IxvaLor.RENNEDOR_Notification_Service"));
-        }
-
-        public void Dispose()
-        {
-            Helpers.Call(service, "OnStop");
-            service.Dispose();
-        }
-
-        void Start()
-        {
-            Helpers.Call(service, "OnStart", new object[] { new string[0] });
         }
 
         static bool Sent(string destination, string text)

@@ -10,15 +10,19 @@ namespace Tests
     /// The notification service started as the service host starts it, its checks run as its
     /// timers run them, on rows put into the stand-in database.
     /// </summary>
-    public class NotificationTests : IDisposable
+    public abstract class NotificationServiceTest : IDisposable
     {
-        readonly ServiceBase service;
+        protected readonly ServiceBase service;
 
-        public NotificationTests()
+        /// <summary>
+        /// enabled ("0" or "1") turns the SMS-based query and the RFID punches on or off.
+        /// </summary>
+        protected NotificationServiceTest(string enabled)
         {
             Helpers.Reset();
             foreach (string[] setting in new[] { new[] { "OrgExpiryCheckingDurationInHours", "24" }, new[] { "VehExpiryCheckingDurationInHours", "24" }, new[] { "NotificationTime", "3600000" },
-                new[] { "EnableSMSBasedQuery", "0" }, new[] { "EnableRFIDSMS", "0" }, new[] { "DueFrom", "0" }, new[] { "DueTo", "30" }, new[] { "RequiresProxy", "false" } })
+                new[] { "EnableSMSBasedQuery", enabled }, new[] { "SMSBasedQueryTime", "3600000" }, new[] { "EnableRFIDSMS", enabled }, new[] { "RFIDSMSTriggerTime", "3600000" },
+                new[] { "DueFrom", "0" }, new[] { "DueTo", "30" }, new[] { "RequiresProxy", "false" } })
             {
                 Helpers.Setting(setting[0], setting[1]);
             }
@@ -33,9 +37,16 @@ namespace Tests
             service.Dispose();
         }
 
-        void Start()
+        protected void Start()
         {
             Helpers.Call(service, "OnStart", new object[] { new string[0] });
+        }
+    }
+
+    public class NotificationTests : NotificationServiceTest
+    {
+        public NotificationTests() : base("0")
+        {
         }
 
         static string Mail(string subject)

@@ -64,6 +64,7 @@ namespace Tests
         {
             StartWatched();
             Helpers.Setting("RestartServicesName", Watched);
+            Helpers.Until(() => DateTime.Now.Second < 55);
             Helpers.Setting("RestartTime", DateTime.Now.ToString("HH:mm"));
 
             Helpers.Call(watcher, "timer2_Elapsed", null, null);
