@@ -62,17 +62,18 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
 
         public int ExecuteNonQuery(DbCommand command)
         {
-            return Run(command.CommandText, Named(command), sqlite => sqlite.ExecuteNonQuery());
+            return Run(Procedure(command.CommandText), Named(command), sqlite => sqlite.ExecuteNonQuery());
         }
 
         public DataSet ExecuteDataSet(DbCommand command)
         {
-            return Run(command.CommandText, Named(command), Fill);
+            return Run(Procedure(command.CommandText), Named(command), Fill);
         }
 
         public DataSet ExecuteDataSet(string storedProcedureName, params object[] parameterValues)
         {
-            List<string> names = ParameterNames(Procedure(storedProcedureName));
+            string sql = Procedure(storedProcedureName);
+            List<string> names = ParameterNames(sql);
             if (names.Count != parameterValues.Length)
             {
                 throw new InvalidOperationException("The number of parameters does not match number of values for stored procedure.");
@@ -82,7 +83,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
             {
                 values[names[i]] = parameterValues[i];
             }
-            return Run(storedProcedureName, values, Fill);
+            return Run(sql, values, Fill);
         }
 
         static Dictionary<string, object> Named(DbCommand command)
@@ -110,9 +111,8 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
         /// <summary>
         /// Runs the procedure in one transaction on a connection of its own.
         /// </summary>
-        T Run<T>(string name, Dictionary<string, object> values, Func<SqliteCommand, T> execute)
+        T Run<T>(string sql, Dictionary<string, object> values, Func<SqliteCommand, T> execute)
         {
-            string sql = Procedure(name);
             try
             {
                 using (SqliteConnection connection = Open())
