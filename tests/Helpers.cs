@@ -72,14 +72,19 @@ namespace Tests
         public static readonly string Database = "Enlist=N;Data Source=" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tests.db");
 
         /// <summary>
-        /// Runs a query on the stand-in database.
+        /// Runs a query on the stand-in database, the values taken as @0, @1 and so on.
         /// </summary>
-        public static DataTable Query(string sql)
+        public static DataTable Query(string sql, params object[] values)
         {
             using (SqliteConnection connection = new SqliteConnection(Database))
             {
+                SqliteCommand command = new SqliteCommand(sql, connection);
+                for (int i = 0; i < values.Length; i++)
+                {
+                    command.Parameters.AddWithValue("@" + i, values[i]);
+                }
                 DataTable table = new DataTable();
-                new SqliteDataAdapter(sql, connection).Fill(table);
+                new SqliteDataAdapter(command).Fill(table);
                 return table;
             }
         }

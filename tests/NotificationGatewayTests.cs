@@ -57,10 +57,10 @@ namespace Tests
             Start();
             string longText = new string('x', 170);
             Helpers.Query("INSERT INTO Notification (MessageInID, userID, Channel, MessageTemplate, MobileNo, SMSsettings, DisplayName, VehicleDescription, MessageDetails) VALUES "
-                + "(901, 7, 1, '<#Vehicle#>: <#Message#>', '919800000001', '" + Gateway.Sms + "', 'Asha', 'Bus 7', 'Overspeed'), "
-                + "(902, 7, 1, '" + longText + "', '919800000002', '" + Gateway.Sms + "', 'Asha', 'Bus 7', 'Long'), "
-                + "(903, 7, 1, 'Bus 8 idle', '98ab', '" + Gateway.Sms + "', 'Ravi', 'Bus 8', 'Idle'), "
-                + "(904, 7, 1, 'Bus 9 idle', NULL, '" + Gateway.Sms + "', 'Ravi', 'Bus 9', 'Idle')");
+                + "(901, 7, 1, '<#Vehicle#>: <#Message#>', '919800000001', @0, 'Asha', 'Bus 7', 'Overspeed'), "
+                + "(902, 7, 1, @1, '919800000002', @0, 'Asha', 'Bus 7', 'Long'), "
+                + "(903, 7, 1, 'Bus 8 idle', '98ab', @0, 'Ravi', 'Bus 8', 'Idle'), "
+                + "(904, 7, 1, 'Bus 9 idle', NULL, @0, 'Ravi', 'Bus 9', 'Idle')", Gateway.Sms, longText);
 
             Helpers.Call(service, "notificationChecker_Elapsed", null, null);
 
@@ -76,7 +76,7 @@ namespace Tests
         [Fact]
         public void VehicleExpirySmsAreSentAndMarked()
         {
-            Helpers.Query("DELETE FROM VehicleExpiry; INSERT INTO VehicleExpiry (VehId, MobileNo, DisplayName, MessageTemplate, SMSsettings) VALUES (21, '919800000021', 'Bus 21', 'Bus 21 permit expires', '" + Gateway.Sms + "')");
+            Helpers.Query("DELETE FROM VehicleExpiry; INSERT INTO VehicleExpiry (VehId, MobileNo, DisplayName, MessageTemplate, SMSsettings) VALUES (21, '919800000021', 'Bus 21', 'Bus 21 permit expires', @0)", Gateway.Sms);
 
             Helpers.Call(service, "OnStart", new object[] { new string[0] });
 
@@ -85,27 +85,33 @@ namespace Tests
         }
 
         [Fact]
-        public void SmsQueriesAreAnsweredAndInternationalOnesCopied()
+        public void SmsQueriesAreAnsweredOnceOrMarkedWithTheProvidersError()
         {
-            Start();
             Helpers.Query("INSERT INTO SMSBasedQuery (SMSBasedQueryID, MessageInID, userID, MobileNo, DisplayName, FleetName, MessageTemplate, SMSsettings) VALUES "
-                + "(31, 931, 7, '919800000031', 'Asha', 'North', 'Bus 7 is at depot', '" + Gateway.Sms + "'), "
-                + "(32, 932, 7, '449800000032', 'Ravi', 'North', 'Bus 8 is at school', '" + Gateway.Sms + "')");
+                + "(31, 931, 7, '919800000031', 'Asha', 'North', 'Bus 7 is at depot', @0), "
+                + "(32, 932, 7, '449800000032', 'Ravi', 'North', 'Bus 8 is at school', @0), "
+                + "(33, 933, 7, '98ab', 'Ravi', 'North', 'Bus 9 is at school', @0)", Gateway.Sms);
 
-            Helpers.Call(service, "SMSBasedQuery_Elapsed", null, null);
+            // The query timer runs each second (SMSBasedQueryTime); two more ticks after the answers.
+            Start();
+            Assert.True(Helpers.Until(() => Row("SELECT count(*) FROM SMSBasedQuery WHERE IsSent IS NULL").Equals(0L)));
+            int ticks = Helpers.Log.Split('\n').Count(line => line.Contains("SMSBasedQuery Start."));
+            Assert.True(Helpers.Until(() => Helpers.Log.Split('\n').Count(line => line.Contains("SMSBasedQuery Start.")) >= ticks + 2));
 
-            Assert.True(Sent("919800000031", "Bus 7 is at depot"));
+            Assert.Single(Gateway.Requests, line => line != null && line.Contains("destination=919800000031") && Uri.UnescapeDataString(line).Contains("Bus 7 is at depot"));
             Assert.True(Sent("449800000032", "Bus 8 is at school"));
             Assert.Equal(2L, Row("SELECT count(*) FROM SMSBasedQuery WHERE SMSBasedQueryID IN (31, 32) AND IsSent = 1"));
             Assert.Contains(SmtpSink.Mails, m => m.Contains("449800000032") && m.Contains("To: admin@localhost"));
             Assert.DoesNotContain(SmtpSink.Mails, m => m.Contains("919800000031"));
+            Assert.Equal("Invalid Destination number", Row("SELECT Error FROM SMSBasedQuery WHERE SMSBasedQueryID = 33"));
+            Assert.Single(SmtpSink.Mails, m => m.Contains("Error in sending the SMS : Invalid Destination number"));
         }
 
         [Fact]
         public void RfidPunchesAreSentByTextAndMailAtStart()
         {
             Helpers.Query("DELETE FROM RFIDPunch; INSERT INTO RFIDPunch (VehId, MsgType, MessageTemplate, MobileNo, DisplayName, SMSsettings, VehNotificationList, SMSsub) VALUES "
-                + "(41, '1', 'Meena boarded Bus 41', '919800000041', 'Meena', '" + Gateway.Sms + "', 'parent@localhost', 'CYRIVIO | Student Boarded')");
+                + "(41, '1', 'Meena boarded Bus 41', '919800000041', 'Meena', @0, 'parent@localhost', 'CYRIVIO | Student Boarded')", Gateway.Sms);
 
             Start();
 
@@ -126,7 +132,7 @@ namespace Tests
             string iPhone = new string('a', 64).ToUpper();
             Helpers.Query("INSERT INTO Notification (MessageInID, userID, Channel, Title, MessageDetails, DevRegID, DevOS) VALUES "
                 + "(951, 7, 2, 'Overspeed', 'Bus 7 at 92 km/h', 'android-951', 'A'), "
-                + "(952, 7, 3, 'Trip', 'Trip 12 assigned', '" + iPhone + "', 'I')");
+                + "(952, 7, 3, 'Trip', 'Trip 12 assigned', @0, 'I')", iPhone);
 
             Helpers.Call(service, "notificationChecker_Elapsed", null, null);
 
@@ -139,7 +145,7 @@ namespace Tests
         {
             string iPhone = new string('b', 64).ToUpper();
             Helpers.Query("DELETE FROM RFIDPunch; INSERT INTO RFIDPunch (VehId, MsgType, MessageTemplate, VehNotificationList, SMSsub, IntDevOS) VALUES "
-                + "(61, '1', 'Meena left Bus 61', 'android-61', 'Student Alighted', 1), (62, '1', 'Arun left Bus 62', '" + iPhone + "', 'Student Alighted', 2)");
+                + "(61, '1', 'Meena left Bus 61', 'android-61', 'Student Alighted', 1), (62, '1', 'Arun left Bus 62', @0, 'Student Alighted', 2)", iPhone);
 
             Start();
 
@@ -152,9 +158,9 @@ namespace Tests
         public void CoordinatesBecomeTheAddressOrUnknownLocation()
         {
             Helpers.Query("DELETE FROM RFIDPunch; INSERT INTO RFIDPunch (VehId, MsgType, MessageTemplate, MobileNo, SMSsettings, VehNotificationList, SMSsub, IntDevOS) VALUES "
-                + "(71, '6', 'Bus 71 is at <#coord:12.975,77.606#>', '919800000071', '" + Gateway.Sms + "', NULL, NULL, NULL), "
+                + "(71, '6', 'Bus 71 is at <#coord:12.975,77.606#>', '919800000071', @0, NULL, NULL, NULL), "
                 + "(72, '6', 'Bus 72 is at <#coord:1.0,1.0#>', NULL, NULL, 'parent@localhost', 'Bus 72 Location', NULL), "
-                + "(73, '6', 'Bus 73 is at <#coord:13.06,80.25#>', NULL, NULL, 'android-73', 'Bus 73 Location', 1)");
+                + "(73, '6', 'Bus 73 is at <#coord:13.06,80.25#>', NULL, NULL, 'android-73', 'Bus 73 Location', 1)", Gateway.Sms);
 
             Start();
 

@@ -21,7 +21,7 @@ namespace Tests
         {
             Helpers.Reset();
             foreach (string[] setting in new[] { new[] { "OrgExpiryCheckingDurationInHours", "24" }, new[] { "VehExpiryCheckingDurationInHours", "24" }, new[] { "NotificationTime", "3600000" },
-                new[] { "EnableSMSBasedQuery", enabled }, new[] { "SMSBasedQueryTime", "3600000" }, new[] { "EnableRFIDSMS", enabled }, new[] { "RFIDSMSTriggerTime", "3600000" },
+                new[] { "EnableSMSBasedQuery", enabled }, new[] { "SMSBasedQueryTime", "1000" }, new[] { "EnableRFIDSMS", enabled }, new[] { "RFIDSMSTriggerTime", "3600000" },
                 new[] { "DueFrom", "0" }, new[] { "DueTo", "30" }, new[] { "RequiresProxy", "false" } })
             {
                 Helpers.Setting(setting[0], setting[1]);

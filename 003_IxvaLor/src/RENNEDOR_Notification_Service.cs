@@ -175,6 +175,11 @@ namespace IxvaLor
                     CheckRFIDStudentSMS();
                     WriteLog("RFID Student SMS Timer has been Started.");
                 }
+                if (Convert.ToInt32(ConfigurationManager.AppSettings["EnableSMSBasedQuery"]) == 1)
+                {
+                    SMSBasedQuery.Start();
+                    WriteLog("SMSBasedQuery Start.");
+                }
                 StartService.Start();
                 WriteLog("notificationChecker Start.");
                 notificationChecker.Start();
