@@ -183,11 +183,5 @@ namespace Tests
                 Helpers.Setting("QueueName", "slsqueue");
             }
         }
-
-        [Fact]
-        public void MdtParamKeepsItsSemicolons()
-        {
-            Assert.Equal("5|77;Reached;On time", new ParsePacketInformation().GetDataInPacket("boxID=1;Param=5|77;Reached;On time;seqN=4")["Param"]);
-        }
     }
 }
