@@ -43,7 +43,12 @@ namespace Tests
 
         static bool Sent(string destination, string text)
         {
-            return Gateway.Requests.Any(line => line != null && line.StartsWith("GET /sms") && line.Contains("destination=" + destination) && Uri.UnescapeDataString(line).Contains(text));
+            return Sends(destination, text) > 0;
+        }
+
+        static int Sends(string destination, string text)
+        {
+            return Gateway.Requests.Count(line => line != null && line.StartsWith("GET /sms") && line.Contains("destination=" + destination) && Uri.UnescapeDataString(line).Contains(text));
         }
 
         static object Row(string sql)
@@ -95,10 +100,11 @@ namespace Tests
             // The query timer runs each second (SMSBasedQueryTime); two more ticks after the answers.
             Start();
             Assert.True(Helpers.Until(() => Row("SELECT count(*) FROM SMSBasedQuery WHERE IsSent IS NULL").Equals(0L)));
-            int ticks = Helpers.Log.Split('\n').Count(line => line.Contains("SMSBasedQuery Start."));
-            Assert.True(Helpers.Until(() => Helpers.Log.Split('\n').Count(line => line.Contains("SMSBasedQuery Start.")) >= ticks + 2));
+            Func<int> ticks = () => Helpers.Log.Split('\n').Count(line => line.Contains("SMSBasedQuery Start."));
+            int answered = ticks();
+            Assert.True(Helpers.Until(() => ticks() >= answered + 2));
 
-            Assert.Single(Gateway.Requests, line => line != null && line.Contains("destination=919800000031") && Uri.UnescapeDataString(line).Contains("Bus 7 is at depot"));
+            Assert.Equal(1, Sends("919800000031", "Bus 7 is at depot"));
             Assert.True(Sent("449800000032", "Bus 8 is at school"));
             Assert.Equal(2L, Row("SELECT count(*) FROM SMSBasedQuery WHERE SMSBasedQueryID IN (31, 32) AND IsSent = 1"));
             Assert.Contains(SmtpSink.Mails, m => m.Contains("449800000032") && m.Contains("To: admin@localhost"));
