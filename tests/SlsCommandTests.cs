@@ -35,6 +35,9 @@ namespace Tests
             DataRow logged = Sls.Rows("SELECT * FROM CommandSent WHERE BoxID = 201").Rows[0];
             Assert.Equal(1L, logged["BoxMsgOutCmdTypeId"]);
             Assert.Equal("300", logged["CustomProp"]);
+
+            Assert.Equal("Success", Sls.Client().ProcessIncomingNotification("IP=127.0.0.1;Port=5000;Message=W49;DeviceID=204;Param=AB;DCLID=1;UserID=1").ToString());
+            Assert.Contains("30 32 30 34 41 42", Assert.Single(Sls.Commands(204)).Body.ToString());
         }
 
         [Fact]
@@ -47,7 +50,9 @@ namespace Tests
             Assert.Equal("Invaild port for communication : 50a", sls.ProcessIncomingNotification("IP=127.0.0.1;Port=50a;Message=R;DeviceID=202;Param=300;DCLID=1;UserID=1").ToString());
             Assert.Equal("Invalid Command is specified : Q9", sls.ProcessIncomingNotification("IP=127.0.0.1;Port=5000;Message=Q9;DeviceID=202;DCLID=1;UserID=1").ToString());
             Assert.Equal("No DCL information is provided : R", sls.ProcessIncomingNotification("IP=127.0.0.1;Port=5000;Message=R;DeviceID=202;Param=300;UserID=1").ToString());
+            Assert.StartsWith("Error In instantiating the queue : ", sls.ProcessIncomingNotification("IP=127.0.0.1;Port=5000;Message=S;DeviceID=203;Param=fast;DCLID=1;UserID=1").ToString());
             Assert.Empty(Sls.Commands(202));
+            Assert.Empty(Sls.Commands(203));
             Assert.Equal("Success", sls.ProcessIncomingNotification(Command(202)).ToString());
         }
 

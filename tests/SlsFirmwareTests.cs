@@ -19,11 +19,18 @@ namespace Tests
         public SlsFirmwareTests()
         {
             Helpers.Reset();
-            // 300 bytes in 16-byte data records, then the end-of-file record.
+            Write(300);
+        }
+
+        /// <summary>
+        /// A firmware of the given size in 16-byte data records, then the end-of-file record.
+        /// </summary>
+        void Write(int size)
+        {
             List<string> records = new List<string>();
-            for (int address = 0; address < 300; address += 16)
+            for (int address = 0; address < size; address += 16)
             {
-                List<byte> record = new List<byte> { (byte)Math.Min(16, 300 - address), (byte)(address >> 8), (byte)address, 0 };
+                List<byte> record = new List<byte> { (byte)Math.Min(16, size - address), (byte)(address >> 8), (byte)address, 0 };
                 record.AddRange(Enumerable.Range(address, record[0]).Select(value => (byte)value));
                 record.Add((byte)-record.Sum(value => value));
                 records.Add(":" + string.Concat(record.Select(value => value.ToString("X2"))));
@@ -80,6 +87,22 @@ namespace Tests
             Assert.True(Helpers.Until(() => Helpers.Query("SELECT Ack FROM CommandSent WHERE BoxID = 301").Rows[0]["Ack"].Equals(2L)));
             Assert.Equal(0L, Helpers.Query("SELECT OTASeqNoLastpdated FROM OTAProgress WHERE BoxID = 301").Rows[0][0]);
             Assert.Equal(6, Sls.Commands(301).Length);
+        }
+
+        [Fact]
+        public void UpgradesOfDifferentSizesAtOnceEachEndAfterTheirOwnLastPacket()
+        {
+            Assert.Equal("Success", Upgrade(331));
+            Write(100);
+            Assert.Equal("Success", Upgrade(332));
+
+            for (int count = 1; count <= 4; count++)
+            {
+                Answer(Packet(332, count));
+            }
+
+            Assert.True(Helpers.Until(() => Helpers.Query("SELECT Ack FROM CommandSent WHERE BoxID = 332").Rows[0]["Ack"].Equals(2L)));
+            Assert.Equal(4, Sls.Commands(332).Length);
         }
 
         [Fact]

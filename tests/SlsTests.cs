@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.IO;
 using System.Linq;
 using System.Messaging;
 using System.ServiceModel;
@@ -162,23 +163,27 @@ namespace Tests
         }
 
         [Fact]
-        public void WithoutMessageQueuingTheStartMailsAndReadsNoQueue()
+        public void WithoutMessageQueuingOrItsTemplateTheStartMailsAndReadsNoQueue()
         {
             string scm = Environment.GetEnvironmentVariable("SCM_ROOT");
+            string template = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ServiceStoppedTemplate.txt");
             Environment.SetEnvironmentVariable("SCM_ROOT", Helpers.TempFolder());
             Helpers.Setting("QueueName", "nomsmq");
+            File.Move(template, template + ".away");
             try
             {
                 ZENTAVEX_Service withoutQueues = new ZENTAVEX_Service();
                 Helpers.Call(withoutQueues, "OnStart", new object[] { new string[0] });
                 Helpers.Call(withoutQueues, "OnStop");
 
+                Assert.Contains(SmtpSink.Mails, m => m.Contains("Error in reading file"));
                 Assert.Contains(SmtpSink.Mails, m => m.Contains("Messsage Queue Not Installed"));
                 Assert.Contains(SmtpSink.Mails, m => m.Contains("Service Stopped"));
                 Assert.False(MessageQueue.Exists(@".\private$\nomsmq"));
             }
             finally
             {
+                File.Move(template + ".away", template);
                 Environment.SetEnvironmentVariable("SCM_ROOT", scm);
                 Helpers.Setting("QueueName", "slsqueue");
             }

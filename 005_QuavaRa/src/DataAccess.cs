@@ -248,9 +248,8 @@ namespace QuavaRa
                 executionCommand.CommandTimeout = 0;
                 executionCommand.CommandType = CommandType.StoredProcedure;
                 executionCommand.Parameters.Add(new SqlParameter("@intBoxID", deviceID));
-                // Same dash-to-slash rule as for received times, so sentDateTime must be in the
-                // current culture's date order.
-                executionCommand.Parameters.Add(new SqlParameter("@dtSentDateTime", Convert.ToDateTime(sentDateTime.Replace('-', '/'))));
+                // sentDateTime is the day-first text that the service wrote in the current culture.
+                executionCommand.Parameters.Add(new SqlParameter("@dtSentDateTime", DateTime.ParseExact(sentDateTime, "dd/MM/yyyy hh:mm:ss tt", CultureInfo.CurrentCulture)));
                 executionCommand.Parameters.Add(new SqlParameter("@bigUserId", userID));
 
                 executionCommand.Parameters.Add(new SqlParameter("@tiPriority", SqlDbType.BigInt));
@@ -260,7 +259,7 @@ namespace QuavaRa
                 executionCommand.Parameters.Add(new SqlParameter("@siCommInfo2", comminfo2));
                 executionCommand.Parameters.Add(new SqlParameter("@vcCustomProp", parameter));
                 executionCommand.Parameters.Add(new SqlParameter("@bigSequenceNum", Convert.ToInt32(sequenceNo)));
-                executionCommand.Parameters.Add(new SqlParameter("@bitScheduled", false));
+                executionCommand.Parameters.Add(new SqlParameter("@bitScheduled", isScheduled));
 
                 rennedorDatabase.ExecuteNonQuery(executionCommand);
             }

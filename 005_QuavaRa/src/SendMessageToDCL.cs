@@ -364,6 +364,7 @@ namespace QuavaRa
                         case "W46":
                         case "W47":
                         case "W48":
+                        case "W49":
                         case "h":
                         case "v":
                             // When Param is missing, the message is recorded but hasError stays
@@ -385,7 +386,7 @@ namespace QuavaRa
                     errorMessage = new StringBuilder("No DCL information is provided : ");
                     // The message key is read here even if Message was never validated, so the
                     // text can end up empty.
-                    errorMessage.Append(commandInformation["Message"].ToString());
+                    errorMessage.Append(commandInformation["Message"]);
                 }
                 else
                 {
@@ -395,7 +396,7 @@ namespace QuavaRa
                 {
                     hasError = true;
                     errorMessage = new StringBuilder("Invalid Command is specified : ");
-                    errorMessage.Append(commandInformation["Message"].ToString());
+                    errorMessage.Append(commandInformation["Message"]);
                 }
                 else
                 {
@@ -474,6 +475,7 @@ namespace QuavaRa
                     dclMessageProcessorClient.SubmitStringMessage(transactionalMessage);
                     transScope.Complete();
                 }
+                dclMessageProcessorClient.Close();
                
                 if (!isOTAResponse)
                 {
@@ -490,6 +492,8 @@ namespace QuavaRa
             catch (Exception ex)
             {
                 log.Error("Error In instantiating the queue : " + ex.Message);
+                hasError = true;
+                errorMessage = new StringBuilder("Error In instantiating the queue : " + ex.Message);
             }
                
         }
@@ -1537,18 +1541,21 @@ namespace QuavaRa
         /// </summary>
         internal void LogInDB(int sequenceNo, bool isUnableToProcess)
         {
+            DataAccess dataAccess = new DataAccess();
             try
             {
-                DataAccess dataAccess = new DataAccess();
                 // For "Z", only the second ':'/',' field of Param is stored. Other commands store
                 // Param with "@@" replaced by ':'. SentDateTime must be present in the request, or
                 // ToString on null throws.
                 dataAccess.InsertCommandSent(commandInformation["DeviceID"].ToString(), commands[commandInformation["Message"].ToString()].ToString(), commandInformation["IP"].ToString(), commandInformation["Port"].ToString(), commandInformation["Param"] != null ? (commandToDevice.Equals("Z") ? commandInformation["Param"].ToString().Split(new char[] { ':', ',' })[1] : commandInformation["Param"].ToString().Replace("@@", ":")) : string.Empty, sequenceNo, userID, commandInformation["SentDateTime"].ToString(), false);
-                dataAccess.Dispose();
             }
             catch
             {
                 throw;
+            }
+            finally
+            {
+                dataAccess.Dispose();
             }
         }
 

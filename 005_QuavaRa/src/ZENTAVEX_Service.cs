@@ -15,6 +15,7 @@ using System.Messaging;
 using System.ServiceProcess;
 using System.ServiceModel;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.ComponentModel;
 using System.Timers;
 using System.Diagnostics;
@@ -158,7 +159,7 @@ namespace QuavaRa
                     log.Info(" Queue name279 " + ConfigurationManager.AppSettings["QueueName"].ToString());
                     packetQueue.MessageReadPropertyFilter.SetAll();
                     packetQueue.Formatter = new XmlMessageFormatter(new Type[] { typeof(string) });
-                    packetQueue.SetPermissions("Everyone", MessageQueueAccessRights.FullControl);
+                    packetQueue.SetPermissions("Everyone", MessageQueueAccessRights.WriteMessage);
 
 
                     packetQueue.ReceiveCompleted +=new ReceiveCompletedEventHandler(packetQueue_ReceiveCompleted);
@@ -171,7 +172,7 @@ namespace QuavaRa
                     log.Info(" Queue name297 " + ConfigurationManager.AppSettings["tkQueueName"].ToString());
                     tkPacketQueue.MessageReadPropertyFilter.SetAll();
                     tkPacketQueue.Formatter = new XmlMessageFormatter(new Type[] { typeof(string) });
-                    tkPacketQueue.SetPermissions("Everyone", MessageQueueAccessRights.FullControl); 
+                    tkPacketQueue.SetPermissions("Everyone", MessageQueueAccessRights.WriteMessage); 
 
                     tkPacketQueue.ReceiveCompleted += new ReceiveCompletedEventHandler(tkPacketQueue_ReceiveCompleted);
                     if (!canStop)
@@ -183,7 +184,7 @@ namespace QuavaRa
                     log.Info(" Queue name298 " + ConfigurationManager.AppSettings["rtQueueName"].ToString());
                     rtPacketQueue.MessageReadPropertyFilter.SetAll();
                     rtPacketQueue.Formatter = new XmlMessageFormatter(new Type[] { typeof(string) });
-                    rtPacketQueue.SetPermissions("Everyone", MessageQueueAccessRights.FullControl);
+                    rtPacketQueue.SetPermissions("Everyone", MessageQueueAccessRights.WriteMessage);
                     rtPacketQueue.ReceiveCompleted += new ReceiveCompletedEventHandler(rtPacketQueue_ReceiveCompleted);
                     if (!canStop)
                     {
@@ -305,8 +306,11 @@ namespace QuavaRa
             {
                 SendEmailOnError("Error : " + ex); 
                 log.ErrorFormat("Error : {0}", ex); 
-                heartBeatTimer.Enabled = true;
-                heartBeatTimer.Start();
+                if (heartBeatTimer != null)
+                {
+                    heartBeatTimer.Enabled = true;
+                    heartBeatTimer.Start();
+                }
                 return null; 
 
 
@@ -330,7 +334,7 @@ namespace QuavaRa
 
                 return fileContent;
             }
-            catch (Exception ex) { SendEmailOnError("Error in reading file : " + fileName + " - " + ex.Message); log.ErrorFormat("Error in reading file : " + fileName + " - " + ex.Message); heartBeatTimer.Enabled = true; heartBeatTimer.Start(); return string.Empty; }
+            catch (Exception ex) { SendEmailOnError("Error in reading file : " + fileName + " - " + ex.Message); log.ErrorFormat("Error in reading file : " + fileName + " - " + ex.Message); if (heartBeatTimer != null) { heartBeatTimer.Enabled = true; heartBeatTimer.Start(); } return string.Empty; }
         }
 
         public void TriggerMail(string bodyContent, string subject, string toAddresses, System.Net.Mail.Attachment attachment)
@@ -353,7 +357,7 @@ namespace QuavaRa
                 smtpClient.Send(oMessage);
                 oMessage = null;
             }
-            catch (Exception ex) { log.Error("Error in SLS Service: " + ex.Message);heartBeatTimer.Enabled = true;heartBeatTimer.Start(); }
+            catch (Exception ex) { log.Error("Error in SLS Service: " + ex.Message); if (heartBeatTimer != null) { heartBeatTimer.Enabled = true; heartBeatTimer.Start(); } }
         }
 
         private void StartSLSListener()
@@ -376,7 +380,7 @@ namespace QuavaRa
                 CommunicateToSLS.IPUpdateEvent += new EventHandler<IPUpdateEventArgs>(CommunicateToSLS_IPUpdateEvent);
                 log.Info("PoC SLS Service - Started the service host");
             }
-            catch (Exception ex) { SendEmailOnError("Error in starting the service host : " + ex.Message); log.Error("Error in starting the service host : " + ex.Message); heartBeatTimer.Enabled = true; heartBeatTimer.Start(); }
+            catch (Exception ex) { SendEmailOnError("Error in starting the service host : " + ex.Message); log.Error("Error in starting the service host : " + ex.Message); if (heartBeatTimer != null) { heartBeatTimer.Enabled = true; heartBeatTimer.Start(); } }
         }
 
         private void CommunicateToSLS_IPUpdateEvent(object sender, IPUpdateEventArgs e)
@@ -410,6 +414,7 @@ namespace QuavaRa
             log.Info("EndProcessIncomingNotification." + oCommunication.messageTobeReturned.ToString());
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public StringBuilder ProcessIncomingNotification(string dataFromPacket)
         {
             StringBuilder messageFromSLSService = new StringBuilder();
@@ -561,7 +566,7 @@ namespace QuavaRa
                                 }
                             }
                             if(dtOtaFileContent.Rows.Count>0)
-                            log.Info("dtOtaFileContent insert view - " + dtOtaFileContent.Rows[1]["SeqNo"].ToString());
+                            log.Info("dtOtaFileContent insert view - " + dtOtaFileContent.Rows[0]["SeqNo"].ToString());
                             if (otaProcessing.HasError)
                             {
                                 messageFromSLSService.Append("Error : " + otaProcessing.ErrorMessage);
@@ -630,6 +635,7 @@ namespace QuavaRa
             return messageFromSLSService;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void CheckOTAAckOrResponse(string otaResponse)
         {
             string deviceID = ParseDeviceId(otaResponse.TrimStart().TrimEnd());
@@ -761,7 +767,7 @@ namespace QuavaRa
                 log.Info("Seq-b" + sequenceNumber.ToString());
                 dtOtaFileContent.DefaultView.RowFilter = "BoxID=" + boxId.ToString();
                 log.Info("dtOtaFileContent-Count" + dtOtaFileContent.DefaultView.ToTable().Rows.Count);
-                int otaSeqLastpdated = Convert.ToInt32(dtOtaFileContent.Compute("Max(SeqNo)", string.Empty)) + 1;
+                int otaSeqLastpdated = Convert.ToInt32(dtOtaFileContent.Compute("Max(SeqNo)", "BoxID=" + boxId.ToString())) + 1;
                 log.Info("dtOtaFileContent-Max" + otaSeqLastpdated.ToString());
                 dtOtaFileContent.DefaultView.RowFilter = string.Empty;
                 if (isRetry)
@@ -953,6 +959,7 @@ namespace QuavaRa
             }            
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void otaProcessor_Elapsed(object sender, ElapsedEventArgs e)
         {
             if (otaProcessor != null)
@@ -964,11 +971,11 @@ namespace QuavaRa
                 try
                 {
                     int otaSequence ;
-                    foreach (DataRow rowOfOTACommand in otaCommandsSent.Rows)
+                    foreach (DataRow rowOfOTACommand in otaCommandsSent.Select())
                     {
                         if (rowOfOTACommand["ExpectedDateTime"] != null && rowOfOTACommand["ExpectedDateTime"].ToString() != string.Empty)
                         {
-                            if (Convert.ToDateTime(rowOfOTACommand["ExpectedDateTime"].ToString().Replace('-', '/')) <= System.DateTime.Now.ToUniversalTime())
+                            if (DateTime.ParseExact(rowOfOTACommand["ExpectedDateTime"].ToString(), "dd/MM/yyyy hh:mm:ss tt", CultureInfo.CurrentCulture) <= System.DateTime.Now.ToUniversalTime())
                             {
                                 otaSequence = Convert.ToInt32(rowOfOTACommand["SeqNo"].ToString());
                                 log.Info("BoxID = " + rowOfOTACommand["BoxID"].ToString() + " - ExpectedDateTime = " + System.DateTime.ParseExact(rowOfOTACommand["ExpectedDateTime"].ToString(), "dd/MM/yyyy hh:mm:ss tt", CultureInfo.CurrentUICulture) + " - Now =" + System.DateTime.Now.ToUniversalTime() + " - otaSequence = " + otaSequence.ToString());
@@ -978,7 +985,7 @@ namespace QuavaRa
                                 }
                                 else
                                 {
-                                    if (Convert.ToDateTime(rowOfOTACommand["ExpectedDateTime"].ToString().Replace('-', '/')).AddMinutes(2) <= System.DateTime.Now.ToUniversalTime())
+                                    if (DateTime.ParseExact(rowOfOTACommand["ExpectedDateTime"].ToString(), "dd/MM/yyyy hh:mm:ss tt", CultureInfo.CurrentCulture).AddMinutes(2) <= System.DateTime.Now.ToUniversalTime())
                                     {
                                         log.Info("Aborting the OTA process for Boxid - " + rowOfOTACommand["BoxID"].ToString() + " due to Start Packet not initiated after 2 min...");
                                         StopOTAProcess(true, "3", rowOfOTACommand["BoxID"].ToString());
@@ -991,7 +998,7 @@ namespace QuavaRa
                         
                     }
                 }
-                catch { }
+                catch (Exception ex) { log.Error("Error in OTA processing : " + ex.Message); }
             }
             finally
             {
@@ -1010,7 +1017,7 @@ namespace QuavaRa
                 DataRow rowOfMessageSent = messagesSent.Rows.Find(sendMessage.CommandInformation["DeviceID"].ToString());
                 if (rowOfMessageSent != null)
                 {
-                    if (Convert.ToDateTime(rowOfMessageSent["ExpectedDateTime"].ToString().Replace('-', '/')) <= System.DateTime.Now.ToUniversalTime())
+                    if (DateTime.ParseExact(rowOfMessageSent["ExpectedDateTime"].ToString(), "dd/MM/yyyy hh:mm:ss tt", CultureInfo.CurrentCulture) <= System.DateTime.Now.ToUniversalTime())
                     {
                         log.InfoFormat("Going to make the command expired(Box ID={0}, Message={1})", rowOfMessageSent["BoxID"].ToString(), sendMessage.CommandInformation["Message"].ToString());
                         ProcessAckorResponse(rowOfMessageSent["BoxID"].ToString(), "0",false);
@@ -1051,7 +1058,7 @@ namespace QuavaRa
             oMessageSentRow["IP"] = sendMessage.CommandInformation["IP"].ToString();
             oMessageSentRow["Port"] = sendMessage.CommandInformation["Port"].ToString();
             oMessageSentRow["SentDateTime"] = sendMessage.CommandInformation["SentDateTime"].ToString();
-            oMessageSentRow["ExpectedDateTime"] = Convert.ToDateTime(sendMessage.CommandInformation["SentDateTime"].ToString().Replace("-", "/")).AddSeconds(sendMessage.CommandInformation["Message"].ToString().Equals("OTA") ? 2400 : 30).ToString("dd/MM/yyyy hh:mm:ss tt");
+            oMessageSentRow["ExpectedDateTime"] = DateTime.ParseExact(sendMessage.CommandInformation["SentDateTime"].ToString(), "dd/MM/yyyy hh:mm:ss tt", CultureInfo.CurrentCulture).AddSeconds(sendMessage.CommandInformation["Message"].ToString().Equals("OTA") ? 2400 : 30).ToString("dd/MM/yyyy hh:mm:ss tt");
             oMessageSentRow["Command"] = sendMessage.CommandInformation["Message"].ToString();
             messagesSent.Rows.Add(oMessageSentRow);
             if (!sendMessage.CommandInformation["Message"].ToString().Equals("T") && !sendMessage.CommandInformation["Message"].ToString().Equals("OTA"))
@@ -1070,6 +1077,7 @@ namespace QuavaRa
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void expireTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             System.Timers.Timer expireTimer = sender as System.Timers.Timer;
@@ -1082,12 +1090,12 @@ namespace QuavaRa
 
                 {
                     DataAccess dataAccess = new DataAccess();
-                    if (Convert.ToDateTime(rowOfMessageSent["ExpectedDateTime"].ToString().Replace('-', '/')) <= System.DateTime.Now.ToUniversalTime() && !rowOfMessageSent["Command"].ToString().Equals("OTA"))
+                    if (DateTime.ParseExact(rowOfMessageSent["ExpectedDateTime"].ToString(), "dd/MM/yyyy hh:mm:ss tt", CultureInfo.CurrentCulture) <= System.DateTime.Now.ToUniversalTime() && !rowOfMessageSent["Command"].ToString().Equals("OTA"))
                     {
                         ProcessAckorResponse(rowOfMessageSent["BoxID"].ToString(), "0",false);
                         break;
                     }
-                    else if (Convert.ToDateTime(rowOfMessageSent["ExpectedDateTime"].ToString().Replace('-', '/')) <= System.DateTime.Now.ToUniversalTime() && rowOfMessageSent["Command"].ToString().Equals("OTA"))
+                    else if (DateTime.ParseExact(rowOfMessageSent["ExpectedDateTime"].ToString(), "dd/MM/yyyy hh:mm:ss tt", CultureInfo.CurrentCulture) <= System.DateTime.Now.ToUniversalTime() && rowOfMessageSent["Command"].ToString().Equals("OTA"))
                     {
                         ProcessAckorResponse(rowOfMessageSent["BoxID"].ToString(), "0",true);
                         break;
@@ -1636,6 +1644,7 @@ namespace QuavaRa
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private DateTime ProcessAckorResponse(string deviceID, string acknowledgementType,bool isOTA)
         {
             DateTime sentDateTimeFromSLS = System.DateTime.Now.ToUniversalTime();
@@ -1649,7 +1658,7 @@ namespace QuavaRa
                     DataRow rowOfMessageSent = messagesSent.Rows.Find(Convert.ToInt32(deviceID));
                     if (rowOfMessageSent != null)
                     {
-                        sentDateTimeFromSLS = Convert.ToDateTime(rowOfMessageSent["SentDateTime"].ToString().Replace('-', '/'));
+                        sentDateTimeFromSLS = DateTime.ParseExact(rowOfMessageSent["SentDateTime"].ToString(), "dd/MM/yyyy hh:mm:ss tt", CultureInfo.CurrentCulture);
                         log.InfoFormat("Sent Date Time for Ack: " + sentDateTimeFromSLS);
                         if (acknowledgementType.Equals("0") || isOTA)
                         {
@@ -1711,6 +1720,7 @@ namespace QuavaRa
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void CheckBoxErrorPacketsCount(string boxId)
         {
             DateTime dateTime = System.DateTime.Now;

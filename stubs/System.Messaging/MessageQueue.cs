@@ -55,7 +55,7 @@ namespace System.Messaging
     [Flags]
     public enum MessageQueueAccessRights
     {
-        FullControl = 983103
+        WriteMessage = 4
     }
 
     public class MessageQueueException : Exception
