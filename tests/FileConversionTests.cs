@@ -34,7 +34,7 @@ namespace Tests
         void MakeFolder(string name)
         {
             Directory.CreateDirectory(Path.Combine(source, name));
-            File.WriteAllText(Path.Combine(source, name, name + ".txt"), "report " + name);
+            File.WriteAllText(Path.Combine(source, name, Path.GetFileName(name) + ".txt"), "report " + name);
         }
 
         [Fact]
@@ -42,12 +42,13 @@ namespace Tests
         {
             MakeFolder("A");
             MakeFolder("B");
+            MakeFolder(Path.Combine("B", "C"));
 
             Helpers.Call(service, "OnElapsedTime", null, null);
 
             using (ZipArchive zip = ZipFile.OpenRead(Path.Combine(source, archiveName)))
             {
-                Assert.Equal(new[] { "A/", "A/A.txt", "B/", "B/B.txt" }, zip.Entries.Select(e => e.FullName).OrderBy(n => n));
+                Assert.Equal(new[] { "A/", "A/A.txt", "B/", "B/B.txt", "B/C/C.txt" }, zip.Entries.Select(e => e.FullName).OrderBy(n => n, StringComparer.Ordinal));
             }
             Assert.Empty(Directory.GetDirectories(source));
             Assert.Single(SmtpSink.Mails, m => m.Contains("File Conversion Completed") && m.Contains(source));
@@ -57,7 +58,9 @@ namespace Tests
         public void ExistingArchiveIsLeftAloneAndMissingSourceIsLogged()
         {
             string missing = Path.Combine(source, "missing");
-            Helpers.Setting("SourceURL", missing + "," + source);
+            string next = Path.Combine(source, "next");
+            MakeFolder(Path.Combine("next", "D"));
+            Helpers.Setting("SourceURL", missing + "," + source + "," + next);
             File.WriteAllText(Path.Combine(source, archiveName), "kept");
             MakeFolder("A");
 
@@ -66,7 +69,8 @@ namespace Tests
             Assert.Equal("kept", File.ReadAllText(Path.Combine(source, archiveName)));
             Assert.True(Directory.Exists(Path.Combine(source, "A")));
             Assert.Contains("Source not found, Source path : " + missing, Helpers.Log);
-            Assert.Empty(SmtpSink.Mails);
+            Assert.True(File.Exists(Path.Combine(next, archiveName)));
+            Assert.Single(SmtpSink.Mails, m => m.Contains("File Conversion Completed") && m.Contains(next));
         }
 
         [Fact]
@@ -81,6 +85,18 @@ namespace Tests
             Assert.False(File.Exists(Path.Combine(source, archiveName)));
             Assert.True(File.Exists(Path.Combine(source, old)));
             Assert.Single(SmtpSink.Mails, m => m.Contains("Zip File Delete Completed") && m.Contains(archiveName));
+
+            // Last month's archive, packed this month, when the deletion goes one month back.
+            string last = CultureInfo.CurrentCulture.DateTimeFormat.GetMonthName(DateTime.Now.AddMonths(-1).Month) + "-" + DateTime.Now.AddMonths(-1).Year + ".zip";
+            File.WriteAllText(Path.Combine(source, last), "");
+            Helpers.Setting("RarFileDeleteBeforeMonth", "1");
+            Helpers.Setting("RarDeleteExecutionDate", DateTime.Now.AddMonths(-1).Day.ToString());
+            Helpers.Call(service, "RarFileDeletion", null, null);
+            Assert.False(File.Exists(Path.Combine(source, last)));
+
+            File.WriteAllText(Path.Combine(source, "odd.zip"), "");
+            Helpers.Call(service, "RarFileDeletion", null, null);
+            Assert.Contains("Zip File deletion Exception : ", Helpers.Log);
         }
     }
 }

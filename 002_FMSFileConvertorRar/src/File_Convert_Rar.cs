@@ -116,7 +116,7 @@ namespace FMS_File_Convertor_Rar
         /// Archive names have the form "&lt;full month name&gt;-&lt;year&gt;.zip". The result is
         /// day 5 of that month, e.g. the name for month 3 of year Y gives day 5 of month 3 of Y.
         /// Any other .zip in a source directory throws here, and the catch in RarFileDeletion then
-        /// ends the whole pass with no log entry.
+        /// logs the error and ends the whole pass.
         /// </summary>
         public DateTime GetFilterDate(string fileName)
         {
@@ -151,9 +151,8 @@ namespace FMS_File_Convertor_Rar
                         {
                             DirectoryInfo info = new DirectoryInfo(Convert.ToString(dirs));
                             // An archive qualifies when its name-derived date falls in the target
-                            // month or later and it was created no later than the target month's
-                            // last second.
-                            var dirInfoDelete = info.GetFiles().Where(dir => (dir.Extension == ".zip") && (GetFilterDate(dir.Name) >= startDate) && (dir.CreationTime <= endDate)).ToArray();
+                            // month.
+                            var dirInfoDelete = info.GetFiles().Where(dir => (dir.Extension == ".zip") && (GetFilterDate(dir.Name) >= startDate) && (GetFilterDate(dir.Name) <= endDate)).ToArray();
                             if (dirInfoDelete.Length > 0)
                             {
                                 foreach (var dir in dirInfoDelete)
@@ -176,13 +175,10 @@ namespace FMS_File_Convertor_Rar
                     }
                 }
 
-#pragma warning disable CS0168 // The variable 'ex' is declared but never used
             }
-#pragma warning disable CS0168 // The variable 'ex' is declared but never used
             catch (Exception ex)
-#pragma warning restore CS0168 // The variable 'ex' is declared but never used
             {
-#pragma warning restore CS0168 // The variable 'ex' is declared but never used
+                WriteLog("Zip File deletion Exception : " + ex.Message);
             }
         }
         /// <summary>
@@ -232,11 +228,11 @@ namespace FMS_File_Convertor_Rar
                             DateTime startDate = new DateTime(year, month, 1, 00, 00, 00);
                             DateTime endDate = new DateTime(year, month, daycount, 23, 59, 59);
 
-                            // return leaves the whole method, so directories later in SourceURL
-                            // are not processed on this tick.
+                            // Only this directory is skipped; directories later in SourceURL are
+                            // still processed on this tick.
                             if (File.Exists(archiveName))
                             {
-                                return;
+                                continue;
                             }
 
                             DirectoryInfo dii = new DirectoryInfo(dirs);
@@ -269,19 +265,21 @@ namespace FMS_File_Convertor_Rar
 
                                         foreach (var dir in dirRenew)
                                         {
-                                            var filesInDirectory = new DirectoryInfo(Convert.ToString(dir.FullName)).GetFiles().ToArray();
+                                            var filesInDirectory = new DirectoryInfo(Convert.ToString(dir.FullName)).GetFiles("*", SearchOption.AllDirectories).ToArray();
                                             // A name ending in "/" is a folder entry, and each
-                                            // file goes under it by file name. Only the
-                                            // subfolder's top-level files are added, while the
-                                            // recursive delete below also removes any nested
-                                            // folders.
+                                            // file goes under it by its path inside the subfolder,
+                                            // nested folders included.
                                             ZipArchiveEntry archiveFile = archive.CreateEntry(dir.Name + "/");
                                             foreach (var file in filesInDirectory)
                                             {
-                                                archive.CreateEntryFromFile(file.FullName, archiveFile.FullName + Path.GetFileName(file.FullName));
+                                                archive.CreateEntryFromFile(file.FullName, archiveFile.FullName + file.FullName.Substring(dir.FullName.Length + 1).Replace(Path.DirectorySeparatorChar, '/'));
                                             }
-                                            // Each subfolder is deleted as soon as its files are
-                                            // added, before the archive is disposed.
+                                        }
+                                        // The archive is written out before any subfolder is
+                                        // deleted, so a failed write leaves the folders in place.
+                                        archive.Dispose();
+                                        foreach (var dir in dirRenew)
+                                        {
                                             Directory.Delete(Convert.ToString(dir.FullName), true);
                                         }
 
@@ -351,6 +349,8 @@ namespace FMS_File_Convertor_Rar
                     mailMessage.Attachments.Add(attachment);
                 }
                 smtpClient.Send(mailMessage);
+                mailMessage.Dispose();
+                smtpClient.Dispose();
                 mailMessage = null;
 
             }
