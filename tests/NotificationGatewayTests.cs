@@ -65,12 +65,14 @@ namespace Tests
                 + "(901, 7, 1, '<#Vehicle#>: <#Message#>', '919800000001', @0, 'Asha', 'Bus 7', 'Overspeed'), "
                 + "(902, 7, 1, @1, '919800000002', @0, 'Asha', 'Bus 7', 'Long'), "
                 + "(903, 7, 1, 'Bus 8 idle', '98ab', @0, 'Ravi', 'Bus 8', 'Idle'), "
-                + "(904, 7, 1, 'Bus 9 idle', NULL, @0, 'Ravi', 'Bus 9', 'Idle')", Gateway.Sms, longText);
+                + "(904, 7, 1, 'Bus 9 idle', NULL, @0, 'Ravi', 'Bus 9', 'Idle'), "
+                + "(905, 7, 1, 'Bus 7 & 8 #1 at 100%', '919800000005', @0, 'Asha', 'Bus 7', 'Overspeed')", Gateway.Sms, longText);
 
             Helpers.Call(service, "notificationChecker_Elapsed", null, null);
 
             Assert.True(Sent("919800000001", "Bus 7: Overspeed&concat=0"));
             Assert.True(Sent("919800000002", longText + "&concat=1"));
+            Assert.True(Sent("919800000005", "Bus 7 & 8 #1 at 100%&concat=0"));
             Assert.Equal(1L, Row("SELECT IsSent FROM Notification WHERE MessageInID = 901"));
             Assert.Equal(1L, Row("SELECT IsSent FROM Notification WHERE MessageInID = 902"));
             Assert.Equal("Invalid Destination number", Row("SELECT Error FROM Notification WHERE MessageInID = 903"));

@@ -11,6 +11,8 @@ using System.Data;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 using log4net;
 using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Web;
 
 namespace IxvaLor
 {
@@ -18,9 +20,9 @@ namespace IxvaLor
     partial class RENNEDOR_Notification_Service : ServiceBase
     {
         /// <summary>
-        /// Each System.Timers.Timer raises Elapsed on a thread-pool thread, so the checks can run
-        /// at the same time. The shared fields below, such as message, client and
-        /// emailMessageTemplate, are used from all of them.
+        /// Each System.Timers.Timer raises Elapsed on a thread-pool thread. The shared fields below,
+        /// such as message, client and emailMessageTemplate, are used from all of them, so each
+        /// check takes the instance lock and the checks run one at a time.
         /// </summary>
         private static readonly ILog log = LogManager.GetLogger("ServiceLog");
         /// <summary>
@@ -220,14 +222,14 @@ namespace IxvaLor
         /// </summary>
         public static void WriteLog(string message, [System.Runtime.CompilerServices.CallerLineNumber] int lineNumber = 0, [System.Runtime.CompilerServices.CallerMemberName] string caller = null)
         {
-            log.InfoFormat("LN:" + Convert.ToString(lineNumber) + " - " + message);
+            log.Info("LN:" + Convert.ToString(lineNumber) + " - " + message);
         }
 
         /// <summary>
         /// Start on a timer that is already running leaves its schedule unchanged, so this only
         /// revives timers that are stopped. An Elapsed handler stops its own timer while it runs.
-        /// This refresh can therefore restart a timer whose run has not finished yet, and its next
-        /// tick can begin alongside that run.
+        /// This refresh can therefore restart a timer whose run has not finished yet; its next
+        /// tick then waits for the instance lock until that run ends.
         /// </summary>
         private void StartService_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
@@ -257,6 +259,7 @@ namespace IxvaLor
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void CheckRFIDStudentSMS()
         {
             try
@@ -354,7 +357,7 @@ namespace IxvaLor
                                             smsServiceRequestMessage = new StringBuilder(VehDetails["SMSsettings"].ToString());
                                         }
                                         smsServiceRequestMessage.Replace("<#Destination#>", VehDetails["MobileNo"].ToString());
-                                        smsServiceRequestMessage.Replace("<#SMSMessage#>", MessageTemplate.ToString());
+                                        smsServiceRequestMessage.Replace("<#SMSMessage#>", Uri.EscapeDataString(MessageTemplate.ToString()));
 
 
                                         WriteLog("/*********************Start***************************/");
@@ -755,7 +758,7 @@ namespace IxvaLor
                         {
 
                             string GoogleKey = ConfigurationManager.AppSettings["GooglePushNotificationAPIKey"];
-                            string postData = "{\"registration_ids\": [ \"" + DevRegID + "\" ],\"notification\": {\"title\": \"" + Title + "\",\"tag\": \"" + Title + "\",\"body\": \"" + MessageDetails + "\"},\"priority\":10}";
+                            string postData = "{\"registration_ids\": [ \"" + HttpUtility.JavaScriptStringEncode(DevRegID) + "\" ],\"notification\": {\"title\": \"" + HttpUtility.JavaScriptStringEncode(Title) + "\",\"tag\": \"" + HttpUtility.JavaScriptStringEncode(Title) + "\",\"body\": \"" + HttpUtility.JavaScriptStringEncode(MessageDetails) + "\"},\"priority\":10}";
                             WriteLog("/***********************Android Alarm Push Notification**************************************/");
                             PushNotifications pushNot = new PushNotifications();
                             gcmResult = pushNot.SendGCMNotification(GoogleKey, postData, "application/json");
@@ -794,6 +797,7 @@ namespace IxvaLor
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void CheckVehExpiry()
         {
             try
@@ -926,7 +930,7 @@ namespace IxvaLor
                                         smsServiceRequestMessage = new StringBuilder(VehDetails["SMSsettings"].ToString());
                                     }
                                     smsServiceRequestMessage.Replace("<#Destination#>", VehDetails["MobileNo"].ToString());
-                                    smsServiceRequestMessage.Replace("<#SMSMessage#>", MessageTemplate.ToString());
+                                    smsServiceRequestMessage.Replace("<#SMSMessage#>", Uri.EscapeDataString(MessageTemplate.ToString()));
                                     WriteLog("/*********************START**********************************/");
                                     WriteLog("SMS Message  : " + smsServiceRequestMessage.ToString());
                                     WriteLog("/*********************END**********************************/");
@@ -1024,6 +1028,7 @@ namespace IxvaLor
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void VehExpiryNotification_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             WriteLog("VehExpiryNotification Stop.");
@@ -1049,6 +1054,7 @@ namespace IxvaLor
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void SMSBasedQuery_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             WriteLog("SMSBasedQuery Stop.");
@@ -1072,6 +1078,7 @@ namespace IxvaLor
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void RFIDStudentSMS_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             WriteLog("RFIDStudentSMS Stop.");
@@ -1140,7 +1147,7 @@ namespace IxvaLor
                                             smsServiceRequestMessage = new StringBuilder(notificationDetail["SMSsettings"].ToString());
                                         }
                                         smsServiceRequestMessage.Replace("<#Destination#>", notificationDetail["MobileNo"].ToString());
-                                        smsServiceRequestMessage.Replace("<#SMSMessage#>", emailMessageTemplate.ToString());
+                                        smsServiceRequestMessage.Replace("<#SMSMessage#>", Uri.EscapeDataString(emailMessageTemplate.ToString()));
                                         WriteLog("/******************************************************************************/");
                                         WriteLog("SMS Message  : " + smsServiceRequestMessage.ToString());
                                         WriteLog("/******************************************************************************/");
@@ -1269,6 +1276,7 @@ namespace IxvaLor
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void VehStatusNotification_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             WriteLog("VehStatusNotification Stop.");
@@ -1436,6 +1444,7 @@ namespace IxvaLor
         /// Organisation licence expiry: table 0 has one summary mail and table 1 one mail per row.
         /// Both use the same subject.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void CheckOrgExpiry()
         {
             try
@@ -1515,6 +1524,7 @@ namespace IxvaLor
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void orgExpiryNotification_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             WriteLog("orgExpiryNotification Stop.");
@@ -1678,6 +1688,7 @@ namespace IxvaLor
         /// SMS, 2 push, and 3 driver push; maintenance notices come from a separate query
         /// afterwards.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void notificationChecker_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             WriteLog("notificationChecker Stop.");
@@ -1815,6 +1826,7 @@ namespace IxvaLor
                 if (isError)
                 {
                     SendEmailOnError(errorMessage);
+                    isError = false;
                 }
             }
             catch (Exception e5)
@@ -1868,7 +1880,7 @@ namespace IxvaLor
                                         smsServiceRequestMessage = new StringBuilder(notificationDetail["SMSsettings"].ToString());
                                     }
                                     smsServiceRequestMessage.Replace("<#Destination#>", notificationDetail["MobileNo"].ToString());
-                                    smsServiceRequestMessage.Replace("<#SMSMessage#>", MessageTemplate.ToString());
+                                    smsServiceRequestMessage.Replace("<#SMSMessage#>", Uri.EscapeDataString(MessageTemplate.ToString()));
                                     WriteLog("/******************************************************************************/");
                                     WriteLog("SMS Message  : " + smsServiceRequestMessage.ToString());
                                     WriteLog("/******************************************************************************/");
@@ -2044,7 +2056,7 @@ namespace IxvaLor
                                             smsServiceRequestMessage = new StringBuilder(notificationDetail["SMSsettings"].ToString());
                                         }
                                         smsServiceRequestMessage.Replace("<#Destination#>", dest.ToString());
-                                        smsServiceRequestMessage.Replace("<#SMSMessage#>", emailMessageTemplate.ToString());
+                                        smsServiceRequestMessage.Replace("<#SMSMessage#>", Uri.EscapeDataString(emailMessageTemplate.ToString()));
                                         WriteLog("/******************************************************************************/");
                                         WriteLog("SMS Message  : " + smsServiceRequestMessage.ToString());
                                         WriteLog("/******************************************************************************/");
@@ -2251,12 +2263,10 @@ namespace IxvaLor
 
         private static int Count(string s, char c)
         {
-            // Backslashes are counted by pairs: the search string here is two backslashes, and
-            // Split counts its non-overlapping matches. One lone backslash adds nothing, and three
-            // in a row add one.
+            // Backslashes are counted one by one, like the other special characters.
             if (c.Equals('\\'))
             {
-                return s.Split(new string[] { "\\\\" }, StringSplitOptions.None).Length - 1;
+                return s.Split(new string[] { "\\" }, StringSplitOptions.None).Length - 1;
             }
             else
             {
@@ -2478,7 +2488,7 @@ namespace IxvaLor
                 // The name is appended straight to the base directory, and callers pass it with a
                 // leading backslash. On failure the error is reported and an empty string
                 // returned, and callers go on to send mail built from that empty text.
-                System.IO.FileStream fs = new System.IO.FileStream(AppDomain.CurrentDomain.BaseDirectory + fileName, System.IO.FileMode.Open);
+                System.IO.FileStream fs = new System.IO.FileStream(AppDomain.CurrentDomain.BaseDirectory + fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read);
                 System.IO.StreamReader sr = new System.IO.StreamReader(fs);
                 string content = sr.ReadToEnd();
                 sr.Close();
@@ -2521,6 +2531,8 @@ namespace IxvaLor
                     message.Attachments.Add(attachment);
                 }
                 smtpClient.Send(message);
+                message.Dispose();
+                smtpClient.Dispose();
                 message = null;
             }
             catch (Exception e)
@@ -2559,7 +2571,7 @@ namespace IxvaLor
                 {
                     if (SecondLevelEmail != "")
                         message.To.Add(SecondLevelEmail);
-                    if (FirstLevelEmail != "")
+                    if (toAddresses != "")
                         message.CC.Add(toAddresses);
                 }
                 else if (status.ToLower() == "approved")
@@ -2586,6 +2598,8 @@ namespace IxvaLor
                     message.Attachments.Add(attachment);
                 }
                 smtpClient.Send(message);
+                message.Dispose();
+                smtpClient.Dispose();
                 message = null;
             }
             catch (Exception e)

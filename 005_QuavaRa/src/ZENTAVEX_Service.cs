@@ -321,7 +321,7 @@ namespace QuavaRa
         {
             try
             {
-                FileStream file = new FileStream(AppDomain.CurrentDomain.BaseDirectory + fileName, FileMode.Open);
+                FileStream file = new FileStream(AppDomain.CurrentDomain.BaseDirectory + fileName, FileMode.Open, FileAccess.Read);
                 StreamReader sReader = new StreamReader(file);
 
                 string fileContent = sReader.ReadToEnd();
