@@ -1,8 +1,10 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Messaging;
 using System.ServiceProcess;
+using System.Threading;
 using CYRIVIO_Monitoring_Service;
 using Xunit;
 
@@ -57,6 +59,35 @@ namespace Tests
             Assert.Contains(Watched + " Service is started by DALVEVEL Watcher Service", Helpers.Log);
             Assert.DoesNotContain("No_Such_Service", Helpers.Log);
             Assert.Empty(SmtpSink.Mails);
+        }
+
+        [Fact]
+        public void ServiceThatNeverRunsIsMailedOnceAndTheCheckGoesOn()
+        {
+            // A program that runs but never reports to the service control manager.
+            string record = Path.Combine(Environment.GetEnvironmentVariable("SCM_ROOT"), "Hanging_Service");
+            File.WriteAllText(record, "State=Stopped\nProgram=" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Gateways.exe") + "\n");
+            ServiceController hanging = new ServiceController("Hanging_Service", ".");
+            Helpers.Setting("ServicesName", "Hanging_Service");
+            Helpers.Setting("TimeInterval", "1");
+            Func<int> errors = () => SmtpSink.Mails.Count(m => m.Contains("Error in starting Hanging_Service Service"));
+            try
+            {
+                Helpers.Call(watcher, "OnStart", new object[] { new string[0] });
+                Assert.True(Helpers.Until(() => errors() > 0, 45));
+                Helpers.Call(watcher, "OnStop");
+                Thread.Sleep(500);
+
+                Assert.Equal(1, errors());
+            }
+            finally
+            {
+                if (hanging.Status != ServiceControllerStatus.Stopped)
+                {
+                    hanging.Stop();
+                }
+                File.Delete(record);
+            }
         }
 
         [Fact]

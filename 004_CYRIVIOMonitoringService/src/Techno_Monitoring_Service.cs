@@ -54,7 +54,6 @@ namespace CYRIVIO_Monitoring_Service
                 timer1.Enabled = true;
                 // Seconds to milliseconds: TimeInterval 30 gives 30000 ms.
                 timer1.Interval = timeToCheck * 1000;
-                timer1.Elapsed += new System.Timers.ElapsedEventHandler(this.timer1_Elapsed);
 
 
                 ///** Timer2
@@ -96,6 +95,10 @@ namespace CYRIVIO_Monitoring_Service
             timer3.Enabled = false;
             timer3.Stop();
             timer3.Dispose();
+
+            timer4.Enabled = false;
+            timer4.Stop();
+            timer4.Dispose();
 
             StringBuilder sbStop = new StringBuilder(GetFileContent(@"\ServiceStoppedTemplate.txt"));
             sbStop.Replace("<#User#>", "All");
@@ -189,6 +192,7 @@ namespace CYRIVIO_Monitoring_Service
                 // GetAllMessages peeks a copy of every message without removing it; only the array
                 // length is used.
                 Message[] mss = mqRead.GetAllMessages();
+                mqRead.Dispose();
                 messageCount = mss.Length;
 
                 log.InfoFormat("Number of messages in the Message Queue : " + messageCount);
@@ -201,15 +205,21 @@ namespace CYRIVIO_Monitoring_Service
             }
             catch (MessageQueueException msqe)
             {
-                // Only IOTimeout is logged; other queue errors and all other exceptions pass
-                // silently and the next tick tries again.
+                // IOTimeout is logged as information, other errors as errors; the next tick tries
+                // again.
                 if (msqe.MessageQueueErrorCode == MessageQueueErrorCode.IOTimeout)
                 {
                     log.InfoFormat("Error in getting the Message Count : " + msqe.Message);
                 }
+                else
+                {
+                    log.Error("Error in getting the Message Count : " + msqe.Message);
+                }
             }
-            catch (Exception)
-            { }
+            catch (Exception ex)
+            {
+                log.Error("Error in getting the Message Count : " + ex.Message);
+            }
             finally
             {
                 timer4.Start();
@@ -249,9 +259,9 @@ namespace CYRIVIO_Monitoring_Service
                                 if (sct.Status != ServiceControllerStatus.Running)
                                 {
                                     sct.Start();
-                                    // No timeout: waits as long as the service takes to reach
-                                    // Running.
-                                    sct.WaitForStatus(ServiceControllerStatus.Running);
+                                    // Waits as long as the service control manager gives a
+                                    // service to start, 30 seconds; past that the catch mails.
+                                    sct.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                                     log.Info(strService + " Service is started by DALVEVEL Watcher Service");
                                 }
                             }
@@ -263,7 +273,7 @@ namespace CYRIVIO_Monitoring_Service
                             if (CheckServiceAvailableOrNot(sct))
                             {
                                 sct.Stop();
-                                sct.WaitForStatus(ServiceControllerStatus.Stopped);
+                                sct.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                                 log.Info(strService + " Service is stopped by DALVEVEL Watcher Service");
                             }
                         }
@@ -280,6 +290,10 @@ namespace CYRIVIO_Monitoring_Service
                             log.Error("Error in Stopping " + strService + " Service : " + ex.Message);
                             SendErrorMessage("Error in Stopping " + strService + " Service : " + ex.Message);
                         }
+                    }
+                    finally
+                    {
+                        sct.Dispose();
                     }
                 }
 
@@ -314,7 +328,7 @@ namespace CYRIVIO_Monitoring_Service
                                 if (sct.Status != ServiceControllerStatus.Running)
                                 {
                                     sct.Start();
-                                    sct.WaitForStatus(ServiceControllerStatus.Running);
+                                    sct.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                                     log.Info(strService + " Service is started by DALVEVEL Watcher Service");
                                 }
                             }
@@ -324,7 +338,7 @@ namespace CYRIVIO_Monitoring_Service
                             if (CheckServiceAvailableOrNot(sct))
                             {
                                 sct.Stop();
-                                sct.WaitForStatus(ServiceControllerStatus.Stopped);
+                                sct.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                                 log.Info(strService + " Service is stopped by DALVEVEL Watcher Service");
                             }
                         }
@@ -341,6 +355,10 @@ namespace CYRIVIO_Monitoring_Service
                             log.Error("Error in Stopping " + strService + " Service : " + ex.Message);
                             SendErrorMessage("Error in Stopping " + strService + " Service : " + ex.Message);
                         }
+                    }
+                    finally
+                    {
+                        sct.Dispose();
                     }
                 }
 
@@ -372,7 +390,7 @@ namespace CYRIVIO_Monitoring_Service
         {
             try
             {
-                FileStream fs = new FileStream(AppDomain.CurrentDomain.BaseDirectory + fileName, FileMode.Open);
+                FileStream fs = new FileStream(AppDomain.CurrentDomain.BaseDirectory + fileName, FileMode.Open, FileAccess.Read);
                 StreamReader sr = new StreamReader(fs);
 
                 string tempContent = sr.ReadToEnd();
@@ -442,6 +460,7 @@ namespace CYRIVIO_Monitoring_Service
 
                 SmtpServer.Send(mail);
                 mail.Dispose();
+                SmtpServer.Dispose();
             }
             catch (Exception ex)
             {

@@ -255,6 +255,22 @@ namespace System.ServiceProcess
             }
         }
 
+        /// <summary>
+        /// Waits until the service reaches the status, or throws TimeoutException when the time is up.
+        /// </summary>
+        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
+        {
+            DateTime end = DateTime.Now + timeout;
+            while (Status != desiredStatus)
+            {
+                if (DateTime.Now >= end)
+                {
+                    throw new TimeoutException("Time out has expired and the operation has not been completed.");
+                }
+                Thread.Sleep(250);
+            }
+        }
+
         public static ServiceController[] GetServices(string machineName)
         {
             CheckMachine(machineName);
