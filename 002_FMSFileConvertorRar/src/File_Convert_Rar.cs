@@ -320,7 +320,7 @@ namespace FMS_File_Convertor_Rar
         /// </summary>
         public static void WriteLog(string message, [CallerLineNumber] int lineNumber = 0, [CallerMemberName] string caller = null)
         {
-            log.InfoFormat("LN:" + Convert.ToString(lineNumber) + " - " + message);
+            log.Info("LN:" + Convert.ToString(lineNumber) + " - " + message);
         }
 
         /// <summary>

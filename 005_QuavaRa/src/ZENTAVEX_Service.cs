@@ -355,6 +355,8 @@ namespace QuavaRa
                     oMessage.Attachments.Add(attachment);
                 }
                 smtpClient.Send(oMessage);
+                oMessage.Dispose();
+                smtpClient.Dispose();
                 oMessage = null;
             }
             catch (Exception ex) { log.Error("Error in SLS Service: " + ex.Message); if (heartBeatTimer != null) { heartBeatTimer.Enabled = true; heartBeatTimer.Start(); } }
